@@ -1,0 +1,10 @@
+namespace WellaVik.Core.Models
+{
+    public enum FileCreationRateE
+    {
+        EveryBootup,
+        Daily,
+        Hourly,
+        Undefined
+    };
+}

@@ -1,0 +1,11 @@
+namespace WellaVik.Core.Models
+{
+    public enum IxvotiaFileItemAction
+    {
+        Parsing,
+        Reading,
+        Filtering,
+        Summarizing,
+        StatusComplete
+    }
+}

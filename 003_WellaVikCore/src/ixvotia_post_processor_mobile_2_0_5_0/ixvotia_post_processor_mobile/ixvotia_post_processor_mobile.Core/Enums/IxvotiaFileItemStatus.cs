@@ -1,0 +1,10 @@
+namespace WellaVik.Core.Models
+{
+    public enum IxvotiaFileItemStatus
+    {
+        NotStarted,
+        InProgress,
+        CurrentlyPaused,
+        Completed
+    }
+}

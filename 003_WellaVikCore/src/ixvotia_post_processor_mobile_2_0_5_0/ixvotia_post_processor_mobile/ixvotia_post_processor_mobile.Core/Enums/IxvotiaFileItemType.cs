@@ -1,0 +1,12 @@
+namespace WellaVik.Core.Models
+{
+    public enum IxvotiaFileItemType
+    {
+        Source,
+        Partition,
+        Cleaned,
+        Rejected,
+        Data,
+        Summary
+    }
+}

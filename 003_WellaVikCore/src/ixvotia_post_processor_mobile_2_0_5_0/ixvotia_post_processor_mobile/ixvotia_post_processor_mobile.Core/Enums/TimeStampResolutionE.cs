@@ -1,0 +1,11 @@
+namespace WellaVik.Core.Models
+{
+    public enum TimeStampResolutionE
+    {
+        Month,
+        Day,
+        Hour,
+        Minute,
+        Second
+    }
+}

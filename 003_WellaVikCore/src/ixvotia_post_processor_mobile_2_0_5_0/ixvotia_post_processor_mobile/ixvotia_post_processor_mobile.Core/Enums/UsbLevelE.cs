@@ -1,0 +1,10 @@
+namespace WellaVik.Core.Models
+{
+    public enum UsbLevelE
+    {
+        Hub,
+        Port,
+        Port1,
+        Port2
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+namespace WellaVik.Core.Models
+{
+    public struct IxvotiaDeviceConnection
+    {
+        public IntPtr PipeInHandle;
+        public IntPtr PipeOutHandle;
+        public UInt32 uiPipeIntErr;
+        public UInt32 uiPipeOutErr;
+    }
+
+}
