@@ -147,7 +147,7 @@ namespace WellaVik.Core.Models
             sDataHdr += "DetNum,";
             sDataHdr += "EventNum,";
             sDataHdr += "EstPRI,";
-            if (_filterType == IxvotiaPostProcessFilterParams.FilterType.SetValuePass)
+            if (_filterType == IxvotiaPostProcessFilterParams.FilterType.SVP)
             {
                 sDataHdr += "AvePRI,";
                 sDataHdr += "FalseCode,";
@@ -264,7 +264,7 @@ namespace WellaVik.Core.Models
 
             sDataLine += BuildPriDataString(in_Pt, in_dtDB);
 
-            if (_filterType == IxvotiaPostProcessFilterParams.FilterType.SetValuePass)
+            if (_filterType == IxvotiaPostProcessFilterParams.FilterType.SVP)
             {
                 sDataLine = sDataLine + (string)in_dtDB.Rows[in_Pt]["FalseCode"] + ",";
                 sDataLine = sDataLine + (string)in_dtDB.Rows[in_Pt]["ReleaseDate"] + ",";
@@ -364,7 +364,7 @@ namespace WellaVik.Core.Models
             {
                 s = "NaN,";
             }
-            if (_filterType == IxvotiaPostProcessFilterParams.FilterType.SetValuePass)
+            if (_filterType == IxvotiaPostProcessFilterParams.FilterType.SVP)
             {
                 try
                 {
@@ -439,7 +439,7 @@ namespace WellaVik.Core.Models
         {
             string sSummaryHdr = "First Date/Time,Last Date/Time,Elapsed (secs),Tag Code,Det Num,Nominal,";
 
-            if (_filterType == IxvotiaPostProcessFilterParams.FilterType.SetValuePass)
+            if (_filterType == IxvotiaPostProcessFilterParams.FilterType.SVP)
             {
                 sSummaryHdr = sSummaryHdr + "Ave,";
             }
@@ -811,7 +811,7 @@ namespace WellaVik.Core.Models
                 _Miles = "410";
             }
             string sSummaryLine;
-            if (_filterType == IxvotiaPostProcessFilterParams.FilterType.SetValuePass)
+            if (_filterType == IxvotiaPostProcessFilterParams.FilterType.SVP)
             {
 
                 sSummaryLine = SummaryTable_AddSvpRow(in_Row);
@@ -831,7 +831,7 @@ namespace WellaVik.Core.Models
             // write summary header to output file
 
             in_wSummaryFile.WriteLine(",,,,,Period Info");
-            if (_filterType == IxvotiaPostProcessFilterParams.FilterType.SetValuePass)
+            if (_filterType == IxvotiaPostProcessFilterParams.FilterType.SVP)
             {
                 in_wSummaryFile.WriteLine(",,,,,,,,Accepted Range,,Sig Str");
             }

@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 
-using WellaVik.Core.Tools;
 using WellaVik.Core.Models;
 
 namespace WellaVik.Core.Models

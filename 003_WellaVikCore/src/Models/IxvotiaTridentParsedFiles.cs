@@ -408,9 +408,9 @@ namespace WellaVik.Core.Models
                 
                 _parsedFileItem.CsvHdrIn.LineLogBeginning = sLine;
                 _parsedFileItem.CsvHdrIn.LogStartDateTime = CleanLogStartDateTime(sLine);
-                _parsedFileItem.CsvHdrIn.LogStartDate = _parsedFileItem.CsvHdrIn.LogStartDateTime[0..2] + _parsedFileItem.CsvHdrIn.LogStartDateTime[3..5];
-                _parsedFileItem.CsvHdrIn.LogStartYr = _parsedFileItem.CsvHdrIn.LogStartDateTime[6..10];
-                _parsedFileItem.CsvHdrIn.LogStartTime = _parsedFileItem.CsvHdrIn.LogStartDateTime[11..13] + _parsedFileItem.CsvHdrIn.LogStartDateTime[14..16];
+                _parsedFileItem.CsvHdrIn.LogStartDate = _parsedFileItem.CsvHdrIn.LogStartDateTime.Substring(0, 2) + _parsedFileItem.CsvHdrIn.LogStartDateTime.Substring(3, 2);
+                _parsedFileItem.CsvHdrIn.LogStartYr = _parsedFileItem.CsvHdrIn.LogStartDateTime.Substring(6, 4);
+                _parsedFileItem.CsvHdrIn.LogStartTime = _parsedFileItem.CsvHdrIn.LogStartDateTime.Substring(11, 2) + _parsedFileItem.CsvHdrIn.LogStartDateTime.Substring(14, 2);
 
                 return;
             }
@@ -507,7 +507,7 @@ namespace WellaVik.Core.Models
         private void UpdateCsvHeader(string in_Line)
         {
             _parsedFileItem.CsvHdrIn.LogStartDate = in_Line.Substring(37, 2) + in_Line.Substring(40, 2);
-            _parsedFileItem.CsvHdrIn.LogStartYr = in_Line[43..47];
+            _parsedFileItem.CsvHdrIn.LogStartYr = in_Line.Substring(43, 4);
             _parsedFileItem.CsvHdrIn.LogStartTime = in_Line.Substring(48, 2) + in_Line.Substring(51, 2);
         }
     }

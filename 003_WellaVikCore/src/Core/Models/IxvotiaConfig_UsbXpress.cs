@@ -398,7 +398,7 @@ namespace WellaVik.Core.Models
             string[] values = null;
             try
             {
-                _isSuccessful = IxvotiaUsbXpressCmds.PullConfigCmd(_device.DeviceHandle, ref values);
+                _isSuccessful = IxvotiaUsbXpressCmds.PullConfigCmd(_device.DeviceHandle, out values);
                 await Task.Delay(250);
                 if (!_isSuccessful)
                 {

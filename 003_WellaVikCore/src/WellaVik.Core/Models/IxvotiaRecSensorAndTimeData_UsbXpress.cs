@@ -183,7 +183,7 @@ namespace WellaVik.Core.Models
 					_pcDateOfRetrieval = DateTimeOffset.Now.UtcDateTime.ToString("MM/dd/yy");
 					_pcTimeOfRetrieval = DateTimeOffset.Now.UtcDateTime.ToString("HH:mm:ss");
 				}
-				_isSuccessful = IxvotiaUsbXpressCmds.PullSensorAndTimeDataCmd(_device.DeviceHandle, out string[] strBuffer, out string strRespStatus, out _isGpsSyncActive);
+				_isSuccessful = IxvotiaUsbXpressCmds.PullSensorAndTimeDataCmd(_device.DeviceHandle, out string[] strBuffer, out string strRespStatus, ref _isGpsSyncActive);
 
 				await Task.Delay(250);
 				
@@ -195,7 +195,7 @@ namespace WellaVik.Core.Models
 				}
 
 				_timezone = strBuffer[3];
-				var strTimeString = strBuffer[7].Split(" ");
+				var strTimeString = strBuffer[7].Split(' ');
 
 				if (strRespStatus.Contains("GPS")) _isGpsSyncActive = true;
 				if (strTimeString.Length < 3)

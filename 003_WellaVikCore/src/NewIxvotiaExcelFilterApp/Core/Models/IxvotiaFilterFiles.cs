@@ -31,7 +31,7 @@ namespace WellaVik.Core.Models
 
         public int CloseOutputFileStreams ()
         {
-            if (_FilterType == IxvotiaPostProcessFilterParams.FilterType.IxvotiaDataFilter && _fsPartialFileFilteredOutput != null)
+            if (_FilterType == IxvotiaPostProcessFilterParams.FilterType.SVP && _fsPartialFileFilteredOutput != null)
             {
                 _swFilteredPartialOutput.Close();
                 _fsPartialFileFilteredOutput.Close();
@@ -85,7 +85,7 @@ namespace WellaVik.Core.Models
 
     public int OpenOutputFilestreams()
     {
-        if (_FilterType == IxvotiaPostProcessFilterParams.FilterType.IxvotiaDataFilter)
+        if (_FilterType == IxvotiaPostProcessFilterParams.FilterType.SVP)
         {
             _PartialFilteredFileName = _CsvInputFile.Replace(".csv", "_partialF_Log" + LogNum + "_" + PartitionNum + ".csv");
             _fsPartialFileFilteredOutput = new FileStream(_PartialFilteredFileName, System.IO.FileMode.Create);
@@ -98,7 +98,7 @@ namespace WellaVik.Core.Models
 
     public int OpenNewFilteredOutputFiles()
     {
-        if (_FilterType == IxvotiaPostProcessFilterParams.FilterType.IxvotiaDataFilter)
+        if (_FilterType == IxvotiaPostProcessFilterParams.FilterType.SVP)
             _OutputFilteredFileName = _CsvInputFile.Replace(".csv", "_DData.csv");
         else
             _OutputFilteredFileName = _CsvInputFile.Replace(".csv", "_MData.csv");

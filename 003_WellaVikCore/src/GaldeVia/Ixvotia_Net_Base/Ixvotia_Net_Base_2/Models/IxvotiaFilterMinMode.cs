@@ -7,7 +7,7 @@ using WellaVik.Core.Models;
 
 namespace WellaVik.Core.Models
 {
-    public class IxvotiaFilterMinMode : Ixvotia.Core.IFilterMethod
+    public class IxvotiaFilterMinMode : IFilterMethod
     {
         private int _TagIdx;
         private long _ProgressStep;
