@@ -625,7 +625,7 @@ namespace WellaVik.Core.Models
             {
                 isFiltered = false;
             }
-            if (_sensorTagInfo.IsUsingTemp4gAlternating)
+            if (_sensorTagInfo.IsUsingTemp4gAlternating && (_sensorTagInfo.IsUsingTemperature || _sensorTagInfo.IsUsingDepth))
             {
                 if ((string)in_tableRow["Sensor"] == "T")
                 {

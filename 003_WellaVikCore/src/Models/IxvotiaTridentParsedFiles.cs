@@ -418,6 +418,7 @@ namespace WellaVik.Core.Models
             {
                 IsFileEnd = true;
                 _parsedFileItem.CsvHdrIn.LogStopDate = CleanLogStopDate();
+                _parsedFileItem.CsvHdrIn = _parsedFileItem.CsvHdrIn.Clone(); // the closed log's items keep their own start/end
                 return;
             }
             if (sLine.Contains("Threshold"))

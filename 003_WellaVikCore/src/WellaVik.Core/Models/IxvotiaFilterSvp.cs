@@ -228,7 +228,7 @@ namespace WellaVik.Core.Models
                                     krows["TimeSinceLastDet"] = tim;
                                 }
                                 else dT1 = Convert.ToDouble(tim, CultureInfo.InvariantCulture);
-                                if ((string)iRows["Sensor"] == "Y" || (string)iRows["Sensor"] == "T")
+                                if ((_SensorTagInfo.IsUsingTemperature || _SensorTagInfo.IsUsingDepth) && ((string)iRows["Sensor"] == "Y" || (string)iRows["Sensor"] == "T"))
                                 {
                                     if (_SensorTagInfo.IsUsingTemp4gAlternating)
                                     {
@@ -874,7 +874,7 @@ namespace WellaVik.Core.Models
             string ourEndPulse;
             double dEstPeriod = (double)_TagTable.Rows[_TagIdx]["AvePrd"];
             double temp; double estPrd; double dudPrd; double dCorrectedPri; long tempL;
-            if ((string)_TagTable.Rows[_TagIdx]["Sensor"] == "T" && _SensorTagInfo.IsUsingTemp4gAlternating)
+            if ((_SensorTagInfo.IsUsingTemperature || _SensorTagInfo.IsUsingDepth) && (string)_TagTable.Rows[_TagIdx]["Sensor"] == "T" && _SensorTagInfo.IsUsingTemp4gAlternating)
             {
                 in_TimeDiff = in_TimeDiff / 2;
                 string tgName = (string)_TagTable.Rows[_TagIdx]["Tag"];
@@ -1418,7 +1418,7 @@ namespace WellaVik.Core.Models
             _TagTable.Rows[_TagIdx]["Elapsed"] = in_TimeDiff;
             _TagTable.Rows[_TagIdx]["LastDate"] = in_time;
             ls = _Files.CsvDataIn.SigStrengthVal;
-            if ((string)_TagTable.Rows[_TagIdx]["Sensor"] != "N")
+            if ((_SensorTagInfo.IsUsingTemperature || _SensorTagInfo.IsUsingDepth) && (string)_TagTable.Rows[_TagIdx]["Sensor"] != "N")
             {
                 if (_SensorTagInfo.IsUsingTemp4gAlternating) { in_TimeDiff = in_TimeDiff / 2; }
             }

@@ -99,6 +99,8 @@ namespace WellaVik.Core.Models
 
         #region Methods
 
+        public IxvotiaCsvHdrIn Clone() => (IxvotiaCsvHdrIn)MemberwiseClone();
+
         public void GetVersion(string in_Line)
         {
             var line = in_Line;

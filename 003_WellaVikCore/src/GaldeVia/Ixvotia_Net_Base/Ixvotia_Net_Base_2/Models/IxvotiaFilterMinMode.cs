@@ -552,14 +552,14 @@ namespace WellaVik.Core.Models
                         {
                             sDiag = "6275";
                             iDetectionNum--;
-                            SaveFilteredPt(ref in_Status, false, _Files.CsvDataIn, "Dump", dFirstDet);
+                            SaveFilteredPt(ref in_Status, false, dataIn, "Dump", dFirstDet);
                             sDiag = "6300";
                             continue;
                         }
                     }
 
                     SaveValidPeriod(dFirstDet);
-                    SavePt(ref in_Status, iDetectionNum, dataIn.SigStrengthVal, _Files.CsvDataIn, "Dump", dFirstDet);
+                    SavePt(ref in_Status, iDetectionNum, dataIn.SigStrengthVal, dataIn, "Dump", dFirstDet);
                     sDiag = "6300";
                 }
 
@@ -1101,8 +1101,8 @@ namespace WellaVik.Core.Models
             _TagTable.Rows[_TagIdx]["AveSig"] = 0L;
             _TagTable.Rows[_TagIdx]["LVP"] = 0;
             _TagTable.Rows[_TagIdx]["SVP"] = 0;
-            FirstTagInSeq(in_time, _TagIdx, _Files.CsvDataIn);
             _Files.CsvDataIn.TimeSinceLastDet = "Base";
+            FirstTagInSeq(in_time, _TagIdx, _Files.CsvDataIn);
         }
 
         private void TagData_UpdateExistingEntry(double in_Secs, string? in_time, IxvotiaFilterDbTable.DetectionStatus in_Status)
@@ -1207,7 +1207,11 @@ namespace WellaVik.Core.Models
 
         public async Task TagTable_SortAsync()
         {
-            _TagTable.DefaultView.Sort = "Count DESC";
+            for (_TagIdx = 0; _TagIdx < _TagTable.Rows.Count; _TagIdx++)
+            {
+                DumpTable(in_Last: true, new IxvotiaFilterDbTable.DetectionStatus());
+            }
+            _TagTable.DefaultView.Sort = "DetNum DESC";
             _TagTable = await Task.Run(() => _TagTable.DefaultView.ToTable());
 
         }

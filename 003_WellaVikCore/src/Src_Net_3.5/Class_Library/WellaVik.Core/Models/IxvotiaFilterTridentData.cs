@@ -108,7 +108,8 @@ namespace WellaVik.Core.Models
                     }
                 }
                 _Files.CloseOutputFileStreams();
-                _Report.FilterMsgStatus = IxvotiaFilterStatus.MessageStatus.Complete;
+                if (_Report.FilterMsgStatus != IxvotiaFilterStatus.MessageStatus.Fail)
+                    _Report.FilterMsgStatus = IxvotiaFilterStatus.MessageStatus.Complete;
             }
             catch (Exception exFilter)
             {
