@@ -1,22 +1,19 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
+using System.Threading.Tasks;
 using MvvmCross;
 using MvvmCross.Navigation;
 using MvvmCross.ViewModels;
+using Xunit;
+
+// The tests share the process's current directory and HKCU.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace WellaVik.Tests
 {
-    // The host's part for the tests: a presenter keeping the open screens, and a HOME of its own (Mono's HKCU).
+    // The host's part for the tests: a presenter keeping the open screens.
     public class Screens : IMvxViewPresenter
     {
-        public static readonly string Home = Path.Combine(Path.GetTempPath(), "wellavik_home_" + Guid.NewGuid().ToString("N"));
-
-        static Screens()
-        {
-            Environment.SetEnvironmentVariable("HOME", Home);
-        }
-
         public List<MvxViewModel> Open { get; } = new List<MvxViewModel>();
         public List<MvxViewModel> Shown { get; } = new List<MvxViewModel>();
         public IMvxNavigationService Navigation { get; }
@@ -30,5 +27,14 @@ namespace WellaVik.Tests
         }
 
         public void Close(MvxViewModel viewModel) => Open.Remove(viewModel);
+
+        public static async Task Until(Func<bool> condition, int seconds = 10)
+        {
+            for (int i = 0; i < seconds * 20 && !condition(); i++)
+            {
+                await Task.Delay(50);
+            }
+            Assert.True(condition(), "timed out");
+        }
     }
 }

@@ -227,8 +227,8 @@ namespace WellaVik.Core.Services
 
                     if (IsAppendingGpsData)
                     {
-                        _wLogData.Write(", " + tagData.Longitude + ", " +
-                                        tagData.Latitude + ", " + tagData.TimeGpsRetrieved);
+                        _wLogData.Write(", " + tagData.Latitude + ", " +
+                                        tagData.Longitude + ", " + tagData.TimeGpsRetrieved);
                     }
 
                     _wLogData.WriteLine();
