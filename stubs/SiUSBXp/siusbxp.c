@@ -277,6 +277,7 @@ int SI_FlushBuffers(handle *h, unsigned char transmit, unsigned char receive)
     if (h == NULL) return SI_INVALID_HANDLE;
     pthread_mutex_lock(&lock);
     receiver *r = find(h->serial);
+    detect(r); /* what the receiver made so far is in its buffer, and goes with it */
     if (receive) r->head = r->count = 0;
     pthread_mutex_unlock(&lock);
     return SI_SUCCESS;

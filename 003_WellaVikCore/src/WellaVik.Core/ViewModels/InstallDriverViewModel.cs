@@ -138,7 +138,7 @@ namespace WellaVik.Core.ViewModels
             catch (Exception ex)
             {
                 _installDriverStatus = "This attempt at installing the USB driver " + procInstallDriver.StartInfo.FileName + " was not completed successfully. " + ex.Message;
-                IsDriverInstallErr = false;
+                IsDriverInstallErr = true;
                 await RaisePropertyChanged(() => InstallDriverStatus);
             }
         }

@@ -69,7 +69,7 @@ namespace WellaVik.Core.ViewModels
             }
             else
             {
-                _isGpsFunInstallErr = false;
+                _isGpsFunInstallErr = true;
                 _gpsFunctionInstallStatus = gpsStr;
                 await RaisePropertyChanged(() => GpsFunctionInstallStatus);
             }

@@ -106,7 +106,7 @@ namespace WellaVik.Core.ViewModels
         {
             get
             {
-                if (_connection.Status.Contains("- Ready"))
+                if (_connection != null && _connection.Status.Contains("- Ready"))
                 {
                     if (_AppStatus.Contains("A receiver connection is required"))
                     {
