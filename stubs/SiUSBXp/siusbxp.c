@@ -23,6 +23,7 @@
 #define QUEUE 64            /* records a receiver holds unread */
 #define MAX_RECEIVERS 16
 #define DETECTION_PERIOD 2.0 /* seconds between two detections of the simulated tag */
+#define GPS_TEST_STAGE 25.0  /* seconds each stage of a GPS test lasts */
 
 typedef struct {
     char serial[8];                        /* USB serial number, as plugged */
@@ -30,7 +31,8 @@ typedef struct {
     char pressure_adjust[4], temperature_adjust[4];
     int time_zone;
     double clock_offset;                   /* receiver clock less the PC clock, in seconds */
-    int is_config, is_logging, gps_step;
+    int is_config, is_logging;
+    double gps_test_start;                 /* PC time of the last [W], 0 when no GPS test runs */
     long detections;
     double next_detection;
     char queue[QUEUE][RECORD];
@@ -142,13 +144,15 @@ static void answer_config(receiver *r)
 
 static void answer_time(receiver *r)
 {
-    static const char *gps_test[] = {"", "GPS RTC CAL", "GPS SUCCESS", "GPS Check PASS"};
+    /* A GPS test calibrates the clock, sets the time, then reports its check, GPS_TEST_STAGE seconds each. */
+    static const char *gps_test[] = {"GPS RTC CAL", "GPS SUCCESS", "GPS Check PASS"};
     char date[16], time_of_day[16], text[RECORD + 1];
     long micros;
-    if (r->gps_step > 0) {
-        snprintf(text, sizeof text, "SR%s,%s,END", r->config_serial, gps_test[r->gps_step]);
-        r->gps_step = r->gps_step == 3 ? 0 : r->gps_step + 1;
+    int stage = r->gps_test_start > 0 ? (int)((now() - r->gps_test_start) / GPS_TEST_STAGE) : 3;
+    if (stage < 3) {
+        snprintf(text, sizeof text, "SR%s,%s,END", r->config_serial, gps_test[stage]);
     } else {
+        r->gps_test_start = 0;
         clock_at(r, now(), date, time_of_day, &micros);
         snprintf(text, sizeof text, "SR%s,TIME,x,%d,x,x,x,%s%s,  1234,x,  0,  3,11.95, 21.50,  10.3,P-ofs,%s,T-ofs,%s,END",
                  r->config_serial, r->time_zone, date, time_of_day, r->pressure_adjust, r->temperature_adjust);
@@ -198,7 +202,7 @@ static void command(receiver *r, const char *text, uint32_t length)
     case 'C': answer_config(r); break;
     case 'A': answer_time(r); break;
     case 'V': answer_statistics(r); break;
-    case 'W': r->gps_step = 1; break;
+    case 'W': r->gps_test_start = now(); break;
     case 'T': set_clock(r, text); break;
     case 'I': set_config(r, text, length); break;
     }

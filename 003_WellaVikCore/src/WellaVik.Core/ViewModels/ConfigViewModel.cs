@@ -635,6 +635,7 @@ namespace WellaVik.Core.ViewModels
 
             IsSendingConfig = true;
             await _config.SendConfigAsync();
+            IsSendingConfig = false;
 
             _connectionStatus = _config.ConnectionStatusString;
             await RaisePropertyChanged(() => ConnectionStatus);
@@ -652,7 +653,6 @@ namespace WellaVik.Core.ViewModels
                     }
                 }
             }
-            IsSendingConfig = false;
 
             _errorInstructions = _config.ErrorInstructionString;
             await RaisePropertyChanged(() => ErrorInstructions);
