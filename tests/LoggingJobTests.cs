@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using WellaVik.Core.Models;
 using WellaVik.Core.PythonWrapperClasses;
 using WellaVik.Core.Services;
+using WellaVik.Core.ViewModels;
 using Xunit;
 
 namespace WellaVik.Tests
@@ -80,6 +81,22 @@ namespace WellaVik.Tests
             Assert.Equal(header.Count, row.Count);
             Assert.Equal("48.117300", row[header.IndexOf("Latitude")]);
             Assert.Equal("11.516667", row[header.IndexOf("Longitude")]);
+        }
+
+        [Fact]
+        public async Task AudioSettingsKeepAndSaveTheToneFrequencies()
+        {
+            var audio = new IxvotiaAudio { AudioMinFreq = 500, AudioMaxFreq = 3000 };
+            var screens = new Screens();
+            await screens.Navigation.Navigate<AudioSettingsViewModel, IxvotiaAudio>(audio);
+            var audioSettings = (AudioSettingsViewModel)screens.Open.Single();
+            audioSettings.AudioMinFrequencyAllowed = "900";
+            audioSettings.AudioMaxFrequencyAllowed = "1200";
+            await audioSettings.OkAsyncCommand.ExecuteAsync();
+
+            Assert.Equal((900, 1200), (audio.AudioMinFreq, audio.AudioMaxFreq));
+            Assert.Equal(("900", "1200"), (Screens.Setting("AudioMinAllowedFrequency"), Screens.Setting("AudioMaxAllowedFrequency")));
+            Assert.Empty(screens.Open);
         }
     }
 }

@@ -26,16 +26,9 @@ namespace WellaVik.Core.ViewModels
             set => SetProperty(ref _audioMinFrequencyAllowed, value);
         }
 
-        public string ErrorMessage
-        {
-            get { return _errorMessage; }
-            set => SetProperty(ref _errorMessage, value);
-        }
-
         //------------------private data
         private string _audioMaxFrequencyAllowed;
         private string _audioMinFrequencyAllowed;
-        private string _errorMessage;
         private readonly IMvxNavigationService _navigationService;
         private IxvotiaAudio _audio;
 
@@ -60,11 +53,9 @@ namespace WellaVik.Core.ViewModels
         {
             _audio.AudioMaxFrequencyAllowed = _audioMaxFrequencyAllowed;
             _audio.AudioMinFrequencyAllowed = _audioMinFrequencyAllowed;
-            ErrorMessage = new IxvotiaRegistryParams().SaveAudioFrequencyParams(_audio);
-            if (ErrorMessage == null)
-            {
-                await _navigationService.Close(this);
-            }
+            new IxvotiaRegistryParams().SaveAudioFrequencyParams(_audio);
+
+            await _navigationService.Close(this);
         }
     }
 }
