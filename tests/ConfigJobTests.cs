@@ -60,6 +60,22 @@ namespace WellaVik.Tests
         }
 
         [Fact]
+        public async Task AdjustValuesThatAreNoNumbersAreReportedAndNotSent()
+        {
+            var (screens, main, config) = await OpenAsync("22316");
+            config.PressureAdjustVal = "1.2.3";
+            await config.SendConfigAsyncCommand.ExecuteAsync();
+            Assert.Equal("The Pressure Adjust value is invalid. Please correct and try agin.", config.ErrorInstructions);
+
+            config.PressureAdjustVal = "1.5";
+            config.TemperatureAdjustVal = "abc";
+            await config.SendConfigAsyncCommand.ExecuteAsync();
+            Assert.Equal("The Temperature Adjust value is invalid. Please correct and try agin.", config.ErrorInstructions);
+            Assert.False(config.IsSendingConfig);
+            await CloseAsync(main, config);
+        }
+
+        [Fact]
         public async Task SentClockFollowsThePcClock()
         {
             var (screens, main, config) = await OpenAsync("22313", handle => IxvotiaUsbXpressCmds.SendClockCmd(handle, new[] { "010120", "000000" }));

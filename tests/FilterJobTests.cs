@@ -86,7 +86,75 @@ namespace WellaVik.Tests
             var status = await FilterAsync(file, FilterType.MinMode);
 
             Assert.Equal("Filtered", status.SourceFiles.Single().SubFiles.Single().StatusDescription);
-            Assert.Equal(14, TagLines(Output(file, "_MData.csv").Single()));
+            var data = Output(file, "_MData.csv").Single();
+            Assert.Equal(14, TagLines(data));
+            // The acceptance window holds up to 12 hits: the 11 still in it at the end of file are dumped.
+            Assert.Equal(11, File.ReadAllLines(data).Count(l => l.Contains(Tag) && l.EndsWith(",Dump,")));
+        }
+
+        [Fact]
+        public async Task MinModeShowsTheErrorOfAMalformedDataLine()
+        {
+            var file = WriteReceiverFile(logStarts: "06/15/2023 12:00:00");
+            File.WriteAllText(file, File.ReadAllText(file).Replace("File End:", "SR1234_230615,ABC, " + Tag + "\nFile End:"));
+            var status = await FilterAsync(file, FilterType.MinMode);
+
+            Assert.Contains("Error ProcessCsvDataLine", status.SourceFiles.Single().SubFiles.Single().StatusDescription);
+        }
+
+        // A line whose tag code lacks the "G72" marker keeps no number from another column; Extra lines start with the time since the last detection.
+        [Fact]
+        public void DataLineWithoutATagCodeKeepsItsFieldsApart()
+        {
+            var dataIn = new IxvotiaCsvDataIn("Base,SR1234_230615,ABC,PE,00, 06/15/2023 12:00:05.003000,XYZ,3,11.95,21.50,10,150,0.140,100,", true, "9000");
+
+            Assert.Equal(("Base", "SR1234_230615", " 06/15/2023 12:00:05.003000", "XYZ"), (dataIn.TimeSinceLastDet, dataIn.FileName, dataIn.DateTime, dataIn.TagCode));
+            Assert.Equal(("-99", -99), (dataIn.SigStrength, dataIn.SigStrengthVal));
+        }
+
+        // With sensor tags a temperature detection completes its sensor tag's row, as a depth detection does.
+        [Fact]
+        public void TemperatureDetectionCompletesItsSensorTagsRow()
+        {
+            var filterParams = new IxvotiaPostProcessFilterParams();
+            filterParams.SensorTagInfo.IsUsingTemperature = true;
+            filterParams.SensorTagInfo.IsUsingDepth = false;
+            filterParams.SensorTagInfo.IsUsingTemp4gAlternating = false;
+            filterParams.AddPeriod("30.0", FilterType.SVP);
+            var files = new IxvotiaFilterFiles("sr1234_230615.csv", FilterType.SVP) { CsvHdrIn = new IxvotiaCsvHdrIn() };
+            var detections = new IxvotiaFilterDbTable(filterParams.SensorTagInfo, filterParams, files);
+            var status = new IxvotiaFilterDbTable.DetectionStatus();
+            var time = new DateTime(2023, 6, 15, 12, 0, 5);
+            detections.DataOut(new IxvotiaCsvDataIn(DataLine(time, Tag), false, "9000"), ref status, FilterType.SVP, 1, 30.0, 1, 0, "", TagCodeType.SensorNormal);
+            var sensorRow = detections.SensorTable.NewRow();
+            sensorRow["TagIdx"] = 0;
+            sensorRow["TempCode"] = "G720A1B2C";
+            sensorRow["TempDateTime"] = " 06/15/2023 12:00:07.500000";
+            sensorRow["TempTimeSinceCode"] = 2.5;
+            detections.SensorTable.Rows.Add(sensorRow);
+            detections.DataOut(new IxvotiaCsvDataIn(DataLine(time.AddSeconds(2.5), "G720A1B2C"), false, "9000"), ref status, FilterType.SVP, 0, 0, 0, 0, "", TagCodeType.Temperature);
+
+            Assert.Null(detections.ErrorMessage);
+            Assert.Equal((1, 1), (detections.DBTable.Rows.Count, detections.Pts));
+            Assert.Equal(("T", "G720A1B2C", 25.87), ((string)detections.DBTable.Rows[0]["SensorTag"], (string)detections.DBTable.Rows[0]["TempTagCode"], (double)detections.DBTable.Rows[0]["TagTemperature"]));
+        }
+
+        // The depth tag screen takes a cleared pressure box; the depth tag type saved before is read back.
+        [Fact]
+        public async Task DepthTagScreenTakesAClearedPressureAndTheSavedTagTypeStays()
+        {
+            var filterParams = new IxvotiaPostProcessFilterParams();
+            filterParams.SensorTagInfo.IsUsingDepth = true;
+            filterParams.SensorTagInfo.TypeOfDepthTag = IxvotiaSensorTagInfo.PressureTagType.StandardDouble;
+            filterParams.SensorTagInfo.RegistrySave();
+            new IxvotiaSensorTagInfo().RegistrySave();
+            Assert.Equal(IxvotiaSensorTagInfo.PressureTagType.StandardDouble, new IxvotiaSensorTagInfo().TypeOfDepthTag);
+
+            var screens = new Screens();
+            await screens.Navigation.Navigate<DepthTagInfoViewModel, IxvotiaPostProcessFilterParams>(filterParams);
+            var depthTagInfo = (DepthTagInfoViewModel)screens.Open.Single();
+            depthTagInfo.EnteredPressure = "";
+            Assert.Equal("0", depthTagInfo.EnteredPressure);
         }
 
         [Fact]

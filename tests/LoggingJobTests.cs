@@ -1,8 +1,10 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using MvvmCross.Commands;
 using WellaVik.Core.Models;
 using WellaVik.Core.PythonWrapperClasses;
 using WellaVik.Core.Services;
@@ -81,6 +83,67 @@ namespace WellaVik.Tests
             Assert.Equal(header.Count, row.Count);
             Assert.Equal("48.117300", row[header.IndexOf("Latitude")]);
             Assert.Equal("11.516667", row[header.IndexOf("Longitude")]);
+        }
+
+        [Fact]
+        public async Task HistoryScreenStopsItsTimerWhenClosed()
+        {
+            var (screens, main) = await ReceiverTests.ConnectAsync();
+            var noCommand = new MvxAsyncCommand(() => Task.CompletedTask);
+            await screens.Navigation.Navigate<HistoryViewModel, LogDataService>(new LogDataService(noCommand, noCommand, noCommand, main.SelectedReceiverItem, false, "5000", "250"));
+            var history = (HistoryViewModel)screens.Open.Last();
+            await Screens.Until(() => history.DetectionStatus != "Wait");
+            await history.OkAsyncCommand.ExecuteAsync();
+            await Task.Delay(600);
+            int ticks = screens.Changes.Count(c => c.StartsWith("DetectionStatus"));
+
+            await Task.Delay(2500);
+            Assert.Equal(ticks, screens.Changes.Count(c => c.StartsWith("DetectionStatus")));
+            await main.CancelAsyncCommand.ExecuteAsync();
+        }
+
+        [Fact]
+        public async Task LogSettingsKeepTheAppendGpsDataChoice()
+        {
+            var registryParams = new IxvotiaRegistryParams();
+            registryParams.SaveLogFileParams(false, false);
+            registryParams.SaveGpsParams(new IxvotiaReceiverGpsRetrieval("4800", "/dev/ttyUSB0", false));
+            var screens = new Screens();
+            await screens.Navigation.Navigate<LogSettingsViewModel, IxvotiaDevice>(new IxvotiaDevice());
+            var logSettings = (LogSettingsViewModel)screens.Open.Single();
+            logSettings.IsChecked_AppendGpsData = true;
+            await logSettings.OkAsyncCommand.ExecuteAsync();
+
+            await screens.Navigation.Navigate<LogSettingsViewModel, IxvotiaDevice>(new IxvotiaDevice());
+            Assert.True(((LogSettingsViewModel)screens.Open.Single()).IsChecked_AppendGpsData);
+            Assert.Equal(("T", "4800", "/dev/ttyUSB0"), (Screens.Setting("GpsLogActive"), Screens.Setting("GpsBaud"), Screens.Setting("GpsPort")));
+        }
+
+        // The real-time filter's periods: a box that is no number is neither saved nor taken; saved ones read the same in any locale.
+        [Fact]
+        public async Task FilterSettingsTakeOnlyPeriodsThatAreNumbers()
+        {
+            var filterInfo = new IxvotiaRealTimeFilterInfo();
+            var screens = new Screens();
+            await screens.Navigation.Navigate<FilterSettingsViewModel, IxvotiaRealTimeFilterInfo>(filterInfo);
+            var filterSettings = (FilterSettingsViewModel)screens.Open.Single();
+            filterSettings.ReflectionPeriodBoundary = "";
+            await filterSettings.OkAsyncCommand.ExecuteAsync();
+            Assert.NotEqual("", Screens.Setting("ReflectionFilterPeriod"));
+            Assert.Single(screens.Open);
+
+            filterSettings.ReflectionPeriodBoundary = "0.25";
+            await filterSettings.OkAsyncCommand.ExecuteAsync();
+            Assert.Equal(0.25, filterInfo.FilterReflectionPeriodBoundary);
+            Assert.Empty(screens.Open);
+
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            var registryParams = new IxvotiaRegistryParams();
+            registryParams.LoadRealTimeFilterParams();
+            var periods = (registryParams.FilterReflectionPeriod, registryParams.FilterLongPeriod);
+            CultureInfo.CurrentCulture = culture;
+            Assert.Equal((0.25, 300.0), periods);
         }
 
         [Fact]

@@ -89,6 +89,25 @@ namespace WellaVik.Tests
         }
 
         [Fact]
+        public async Task ConfigurationOfASerialYearZeroIsAFailure()
+        {
+            var (screens, main) = await ConnectAsync("00123");
+            var config = new IxvotiaConfig_UsbXpress(main.SelectedReceiverItem);
+            Assert.True(await config.EnterConfigAsync());
+
+            Assert.False(await config.GetConfigAsync());
+            Assert.StartsWith("Configuration retrieval failed", config.ConnectionStatusString);
+            await main.CancelAsyncCommand.ExecuteAsync();
+        }
+
+        [Fact]
+        public async Task ConnectingToAReceiverOutsideTheListFails()
+        {
+            Plug("24017");
+            Assert.False(await new IxvotiaUsbXpressDevicesModel().ConnectDevice(1));
+        }
+
+        [Fact]
         public async Task TimeAndSensorsAnswerFromTheReceiversClock()
         {
             var (screens, main) = await ConnectAsync();

@@ -21,7 +21,7 @@ namespace WellaVik.Tests
         }
 
         [Fact]
-        public async Task FirstStartRunsTheInstallersOnce()
+        public async Task FirstStartRunsTheInstallersAndLaterStartsRetryOnlyTheFailedOne()
         {
             Screens.ClearRegistry();
             var screens = new Screens();
@@ -36,19 +36,38 @@ namespace WellaVik.Tests
             var secondStart = new Screens();
             main = await secondStart.StartAsync();
             Assert.Equal(new[] { main }, secondStart.Open);
+            Assert.Contains(secondStart.Changes, c => c.StartsWith("AppStatus: This attempt at installing python"));
             await main.CancelAsyncCommand.ExecuteAsync();
         }
 
         [Fact]
-        public async Task ManagerStoresFieldAccessForAnyOtherPassword()
+        public void InstallFlagsSavedAsNotInstalledLoadAsNotInstalled()
         {
+            var registryParams = new IxvotiaRegistryParams();
+            registryParams.SaveDriverParams(false);
+            registryParams.SaveGpsLogFunctionalityParams(false);
+            registryParams.LoadDriverParams();
+            registryParams.LoadGpsLogFunInstallParams();
+
+            Assert.False(registryParams.IsDriverInstalled);
+            Assert.False(registryParams.IsGpsLogFunDriverInstalled);
+        }
+
+        // The factory password is a setting of the machine (TRIDENT_FACTORY_PASSWORD); no password is built in.
+        [Theory]
+        [InlineData(null, "<FACTORY_PASSWORD>", "Field")]
+        [InlineData("factory secret", "factory secret", "Factory")]
+        public async Task ManagerStoresTheAccessLevelOfThePassword(string factoryPassword, string password, string accessLevel)
+        {
+            Environment.SetEnvironmentVariable("TRIDENT_FACTORY_PASSWORD", factoryPassword);
             var (screens, main) = await SecondStartAsync();
             await main.ManagerAsyncCommand.ExecuteAsync();
             var manager = (ManagerViewModel)screens.Open.Last();
-            manager.Password = "guess";
+            manager.Password = password;
             await manager.OkAsyncCommand.ExecuteAsync();
+            Environment.SetEnvironmentVariable("TRIDENT_FACTORY_PASSWORD", null);
 
-            Assert.Equal("Field", Screens.Setting("AccessLevel"));
+            Assert.Equal(accessLevel, Screens.Setting("AccessLevel"));
             Assert.DoesNotContain(manager, screens.Open);
             await main.CancelAsyncCommand.ExecuteAsync();
         }

@@ -491,7 +491,7 @@ namespace WellaVik.Core.Models
         {
             string sSensor;
             long lAveSig = (long)in_tableRow["AveSig"];
-            if ((int)in_tableRow["Count"] > 0)
+            if (in_VldPrdCnt > 0)
             {
                 lAveSig /= in_VldPrdCnt;
             }

@@ -31,7 +31,7 @@ namespace WellaVik.Core.Models
 
         public string SelectedComPortName
         {
-            get => _comPorts[_selectedComPortNum];
+            get => _comPorts[_selectedComPortIdx];
             set
             {
                 int iIdx = 0;

@@ -281,7 +281,7 @@ namespace WellaVik.Core.Models
 
                 _Miles = "7120";
 
-                if (in_CodeType != IxvotiaPostProcessFilterParams.TagCodeType.Depth)
+                if (in_CodeType != IxvotiaPostProcessFilterParams.TagCodeType.Depth && in_CodeType != IxvotiaPostProcessFilterParams.TagCodeType.Temperature)
                 {
                     UpdateDBtableStandardTagData(in_DataIn);
 
@@ -292,8 +292,8 @@ namespace WellaVik.Core.Models
 
                 _Miles = "7160";
 
-                // Do this only if not depth
-                if (in_CodeType != IxvotiaPostProcessFilterParams.TagCodeType.Depth)
+                // Do this only if not depth or temperature
+                if (in_CodeType != IxvotiaPostProcessFilterParams.TagCodeType.Depth && in_CodeType != IxvotiaPostProcessFilterParams.TagCodeType.Temperature)
                 {
                     _Pts += 1;
                 }

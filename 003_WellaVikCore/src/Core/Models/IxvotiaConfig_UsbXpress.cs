@@ -439,7 +439,6 @@ namespace WellaVik.Core.Models
                 }
 
                 diag = "23000";
-                _isSuccessful = true;
                 values = null;
             }
             catch (Exception e)
@@ -554,7 +553,7 @@ namespace WellaVik.Core.Models
             rg = new Regex(@"[^0-9.\s-]+");
             answer = rg.IsMatch(_pressureAdjust);
             _pressureAdjust = Regex.Replace(_pressureAdjust, @"[^0-9.\\\s-]+", "");
-            var temp = decimal.Parse(_pressureAdjust, CultureInfo.InvariantCulture);
+            answer = !decimal.TryParse(_pressureAdjust, NumberStyles.Number, CultureInfo.InvariantCulture, out var temp) || answer;
             _pressureAdjust =
                 string.Format(CultureInfo.InvariantCulture, "{0:0.0}",
                     temp); // Must use formatting with one decimal to leave .0 in resulting value.
@@ -574,7 +573,7 @@ namespace WellaVik.Core.Models
             rg = new Regex(@"[^0-9.\s-]+");
             answer = rg.IsMatch(_temperatureAdjust);
             _temperatureAdjust = Regex.Replace(_temperatureAdjust, @"[^0-9.\\\s-]+", "");
-            temp = decimal.Parse(_temperatureAdjust, CultureInfo.InvariantCulture);
+            answer = !decimal.TryParse(_temperatureAdjust, NumberStyles.Number, CultureInfo.InvariantCulture, out temp) || answer;
             _temperatureAdjust =
                 string.Format(CultureInfo.InvariantCulture, "{0:0.0}",
                     temp); // Must use formatting with one decimal to leave .0 in resulting value.

@@ -55,7 +55,7 @@ namespace WellaVik.Core.Models
         public DataTable TagTable { get => _TagTable; set => _TagTable = value; }
         public IxvotiaFilterBuildUtilities FilterBuild { get; set; }
         public IxvotiaFilterFiles FilterFiles { get; set; }
-        public IxvotiaFilterStatus FilterStatus { get; set; }
+        public IxvotiaFilterStatus FilterStatus { get => _FilterStatus; set => _FilterStatus = value; }
         public IxvotiaSensorTagInfo SensorTagInfo { get; set; }
         public IxvotiaPostProcessFilterParams FilterInputParams { get; set; }
         public IxvotiaFilterDbTable Detections { get; set; }
@@ -669,7 +669,7 @@ namespace WellaVik.Core.Models
                                 jRows["Filtered"] = "No";
                             }
                         }
-                        sOldCode = "XXX" + sOldCode.Substring(3, 6) + " -> " + sCorrectedCode;
+                        sOldCode = "XXX" + sOldCode.Substring(3) + " -> " + sCorrectedCode;
                         iRows["Tag"] = sOldCode;
                     }
                 }
@@ -863,7 +863,7 @@ namespace WellaVik.Core.Models
             }
             catch (Exception e1)
             {
-                _StatusMessage = "GALVEFEN Trident Receiver SR Series Status Box" + "Error ProcessCsvSvpDataLine 50: " + e1.Message + " Diag = " + _Miles;
+                _errorMessage = _StatusMessage = "GALVEFEN Trident Receiver SR Series Status Box" + "Error ProcessCsvSvpDataLine 50: " + e1.Message + " Diag = " + _Miles;
             }
         }
 
@@ -1057,7 +1057,7 @@ namespace WellaVik.Core.Models
                 catch (Exception)
                 {
                     sDEBUG = "File End: ***Error Missing";
-                    _StatusMessage = "GALVEFEN Trident Receiver SR Series Status Box" + "Error ViewData BuildFilterFileB 602300: " + "The File being filtered is missing" + " a 'File End:'"
+                    _errorMessage = _StatusMessage = "GALVEFEN Trident Receiver SR Series Status Box" + "Error ViewData BuildFilterFileB 602300: " + "The File being filtered is missing" + " a 'File End:'"
                         + " Date/time!! Correct and run again!!";
                     _FilterStatus.MsgStatus = IxvotiaFilterStatus.MessageStatus.Fail;
                 }
@@ -1070,7 +1070,7 @@ namespace WellaVik.Core.Models
             {
                 if (!(e1.Message.Contains("row") && (_Detections.DBTable.Rows.Count == 0)))
                 {
-                    _StatusMessage = "GALVEFEN Trident Receiver SR Series Status Box" + "Error ViewData BuildFilterFileB 602200: " + e1.Message + " Miles = " + miles;
+                    _errorMessage = _StatusMessage = "GALVEFEN Trident Receiver SR Series Status Box" + "Error ViewData BuildFilterFileB 602200: " + e1.Message + " Miles = " + miles;
                     _FilterStatus.MsgStatus = IxvotiaFilterStatus.MessageStatus.Fail;
                 }
             }
@@ -1567,7 +1567,7 @@ namespace WellaVik.Core.Models
                             { break; } // skip out this and look for the next one
                             bFoundPeriod = true;
                             UsingSensorTags_ProcessFirstMeasurement(ref in_Type, j, in_Secs, codeTim);
-                            break;
+                            return in_Type;
                         }
                     }
                 }

@@ -238,7 +238,6 @@ namespace WellaVik.Core.Models
 				}
 
 				diag = "23000";
-				_isSuccessful = true;
 			}
 			catch (Exception ex)
 			{

@@ -92,7 +92,7 @@ namespace WellaVik.Core.ViewModels
                 if (_EnteredPressure != value)
                 {
                     SetProperty(ref _EnteredPressure, value);
-                    _enteredPressureVal = Convert.ToDouble(value);
+                    double.TryParse(value, out _enteredPressureVal);
                 }
             }
         }

@@ -3,6 +3,7 @@ using MvvmCross.Navigation;
 using MvvmCross.ViewModels;
 using WellaVik.Core.Models;
 using System;
+using System.Globalization;
 using System.Threading.Tasks;
 
 namespace WellaVik.Core.ViewModels
@@ -116,10 +117,13 @@ namespace WellaVik.Core.ViewModels
 
         private async Task Ok_SaveSettings()
         {
+            if (!double.TryParse(_ReflectionPeriodBoundary, NumberStyles.Float, CultureInfo.InvariantCulture, out var reflectionPeriod)
+                || !double.TryParse(_InfrequentTxPeriodBoundary, NumberStyles.Float, CultureInfo.InvariantCulture, out var infrequentTxPeriod))
+                return;     // not a number: nothing is saved and the screen stays open
             _registryParams.SaveRealTimeFilterParams(_isUsingInfrequentDecodeFiltering, _isUsingReflectionFiltering,
                                               _isUsingSimpleFiltering, _ReflectionPeriodBoundary, _InfrequentTxPeriodBoundary);
-            _filterInfo.FilterReflectionPeriodBoundary = Convert.ToDouble(_ReflectionPeriodBoundary);
-            _filterInfo.FilterInfrequentTxPeriodBoundary = Convert.ToDouble(_InfrequentTxPeriodBoundary);
+            _filterInfo.FilterReflectionPeriodBoundary = reflectionPeriod;
+            _filterInfo.FilterInfrequentTxPeriodBoundary = infrequentTxPeriod;
             _filterInfo.IsUsingInfrequentDecodeFiltering = _isUsingInfrequentDecodeFiltering;
             _filterInfo.IsUsingReflectionFiltering = _isUsingReflectionFiltering;
             _filterInfo.IsUsingSimpleFiltering = _isUsingSimpleFiltering;

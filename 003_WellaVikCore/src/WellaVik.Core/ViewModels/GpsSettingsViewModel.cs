@@ -182,7 +182,8 @@ namespace WellaVik.Core.ViewModels
 
             _gpsDataInfo.BaudRate = _gpsDataInfo.BaudRateList[SelectedBaudRateIndex];       // save the setting in the list of options then
             _gpsDataInfo.IsUsingGps = _isGpsActive;
-            _gpsDataInfo.ComPort = _gpsDataInfo.ComPortList[_SelectedComPortIndex];
+            if (_gpsDataInfo.ComPortList.Count > 0)    // no serial port on this machine: keep the saved one
+                _gpsDataInfo.ComPort = _gpsDataInfo.ComPortList[_SelectedComPortIndex];
 
             registryParams.SaveGpsParams(_gpsDataInfo);     // save that rate and gps active state
 

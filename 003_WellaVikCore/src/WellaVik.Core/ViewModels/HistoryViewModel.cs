@@ -96,6 +96,7 @@ namespace WellaVik.Core.ViewModels
         {
             await _logdata.StopHistoryServiceAsync();
             _logdata.NeedHistoryData = false;      // Stop constantly reading the history file now
+            timer.Dispose();
             await _navigationService.Close(this);
         }
 

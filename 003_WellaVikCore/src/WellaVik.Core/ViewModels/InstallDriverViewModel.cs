@@ -131,7 +131,7 @@ namespace WellaVik.Core.ViewModels
                 procInstallDriver.StartInfo.UseShellExecute = true;
                 procInstallDriver.Start();
 
-                procInstallDriver.WaitForExit();
+                await Task.Run(() => procInstallDriver.WaitForExit());
 
                 await _navigationService.Close(this);
             }

@@ -78,6 +78,8 @@ namespace WellaVik.Core.ViewModels
         {
             _registryParams = new IxvotiaRegistryParams();
             _registryParams.LoadLogFileParams();
+            _registryParams.LoadGpsParams();
+            _isChecked_AppendGpsData = _registryParams.IsGpsLogActive;    // log files append GPS data when GPS logging is active
             try
             {
                 _isChecked_UseLogFile = _registryParams.IsUsingLogFile;
@@ -110,6 +112,8 @@ namespace WellaVik.Core.ViewModels
         {
             _registryParams = new IxvotiaRegistryParams();
             _registryParams.SaveLogFileParams(_isChecked_UseLogFile, _isChecked_CreateFilesHourly);
+            _registryParams.LoadGpsParams();
+            _registryParams.SaveGpsParams(new IxvotiaReceiverGpsRetrieval(_registryParams.GpsBaud, _registryParams.GpsComPort, _isChecked_AppendGpsData));
         }
     }
 }

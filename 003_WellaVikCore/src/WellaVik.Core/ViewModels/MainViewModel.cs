@@ -232,17 +232,26 @@ namespace WellaVik.Core.ViewModels
 
         private async Task ConnectToReceiverAsync()
         {
-            _isConnectingDevice = true;
-            await this._connection.ConnectDeviceAsync(_selectedReceiverIndex);
-            await RaisePropertyChanged(() => IsConnected);
-            await RaisePropertyChanged(() => ConnectionStatus);
-            await RaisePropertyChanged(() => SelectedReceiverItem);
-            await RaisePropertyChanged(() => AppStatus);
+            try
+            {
+                _isConnectingDevice = true;
+                await this._connection.ConnectDeviceAsync(_selectedReceiverIndex);
+                await RaisePropertyChanged(() => IsConnected);
+                await RaisePropertyChanged(() => ConnectionStatus);
+                await RaisePropertyChanged(() => SelectedReceiverItem);
+                await RaisePropertyChanged(() => AppStatus);
 
-            await this._connection.OpenDeviceAsync();
-            await RaisePropertyChanged(() => ConnectionStatus);
-            await RaisePropertyChanged(() => AppStatus);
-            _isConnectingDevice = false;
+                await this._connection.OpenDeviceAsync();
+                await RaisePropertyChanged(() => ConnectionStatus);
+                await RaisePropertyChanged(() => AppStatus);
+                _isConnectingDevice = false;
+            }
+            catch (Exception exceptionObj)
+            {
+                _errorMessage = exceptionObj.Message;
+                _isConnectingDevice = false;
+                await RaisePropertyChanged(() => ErrorMessage);
+            }
         }
 
         private async Task DisconnectFromReceiverAsync()
@@ -260,6 +269,8 @@ namespace WellaVik.Core.ViewModels
             catch (Exception exceptionObj)
             {
                 _errorMessage = exceptionObj.Message;
+                _isDisconnectingDevice = false;
+                await RaisePropertyChanged(() => ErrorMessage);
             }
         }
 
@@ -302,6 +313,8 @@ namespace WellaVik.Core.ViewModels
             catch (Exception exceptionObj)
             {
                 _errorMessage = exceptionObj.Message;
+                _isRetrievingRecConnections = false;
+                await RaisePropertyChanged(() => ErrorMessage);
             }
         }
 

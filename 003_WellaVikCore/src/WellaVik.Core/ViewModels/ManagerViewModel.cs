@@ -4,6 +4,7 @@ namespace WellaVik.Core.ViewModels
     using MvvmCross.Navigation;
     using MvvmCross.ViewModels;
     using WellaVik.Core.Models;
+    using System;
     using System.Threading.Tasks;
 
     public class ManagerViewModel : MvxViewModel<IxvotiaRegistryParams>
@@ -59,7 +60,8 @@ namespace WellaVik.Core.ViewModels
         /// <returns><see cref="Task"/></returns>
         private async Task OkAsync()
         {
-            if (_Password == "<FACTORY_PASSWORD>")
+            var factoryPassword = Environment.GetEnvironmentVariable("TRIDENT_FACTORY_PASSWORD");
+            if (!string.IsNullOrEmpty(factoryPassword) && _Password == factoryPassword)
             {
                 _AccessLevel = "Factory";
             }

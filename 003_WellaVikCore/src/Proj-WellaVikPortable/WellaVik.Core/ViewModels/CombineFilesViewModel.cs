@@ -438,7 +438,7 @@ namespace WellaVik.Core.ViewModels {
                         StreamReader srDayInFile = new StreamReader(fsCurrentInput);
 
                         sLineIn = srDayInFile.ReadLine();
-                        while (!srDayInFile.EndOfStream) {
+                        while (sLineIn != null) {
                             await Task.Delay(5);
                             sMiles = "35000";
                             if (sLineIn.Contains("End")) {
@@ -536,7 +536,7 @@ namespace WellaVik.Core.ViewModels {
                         FileStream fsCurrentInput = new FileStream(sNodeDirFile, FileMode.Open);
                         StreamReader srHrInFile = new StreamReader(fsCurrentInput);
                         sLineIn = srHrInFile.ReadLine();
-                        while (!srHrInFile.EndOfStream) {
+                        while (sLineIn != null) {
                             await Task.Delay(5);
                             _Miles = "25000";
                             if (sLineIn.Contains("End")) {
@@ -698,7 +698,8 @@ namespace WellaVik.Core.ViewModels {
                         FileStream fsOutputTmpFile = new FileStream(sTmpOutFileFull, FileMode.Create);
                         StreamWriter swOutTmpFile = new StreamWriter(fsOutputTmpFile);
 
-                        while (!srMnInFile.EndOfStream) {
+                        sLineIn = "";
+                        while (sLineIn != null) {
                             await Task.Delay(5);
                             if (fNew) {
                                 swOutTmpFile.Close();
@@ -717,6 +718,7 @@ namespace WellaVik.Core.ViewModels {
                                 swOutTmpFile.WriteLine(sLineFileName);
                                 fFoundData = false;
                                 fNew = false;
+                                if (sLineIn != "") { continue; }    // the line after an End starts the new segment
                             } else {
                                 if (sLineIn.Contains("Start:") || sLineIn.Contains("Resume")) {
                                     _Miles = "25200";
@@ -1084,7 +1086,7 @@ namespace WellaVik.Core.ViewModels {
                             fDataFnd = true;
                             CombineTimeStamp = new IxvotiaSonicReceiverTimeStamp(sD[14]);
                             iCompareResult = DateTime.Compare(LogTimeStamp.dtDateTime, CombineTimeStamp.dtDateTime);
-                            if (iCompareResult > 0 || (srInputNodeFileIn.EndOfStream)) {
+                            if (iCompareResult >= 0 || (srInputNodeFileIn.EndOfStream)) {
                                 swDataFileToCombine.WriteLine(sCombineLine);
                                 fSavedCombinedLine = false;
                             } else {

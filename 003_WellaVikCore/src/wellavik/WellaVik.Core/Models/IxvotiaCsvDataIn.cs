@@ -121,13 +121,14 @@ namespace WellaVik.Core.Models
             TagCode = Parts[index];
             if (!TagCode.Contains("G72"))
             {
-                index = 5;
+                index = in_Extra ? 6 : 5;   // the Extra line starts with the Time Since Last Det field
                 TagCode = Parts[index];
                 Pressure = "na";
                 Temperature = "na";
                 VBatt = "na";
                 Tilt = "na";
                 SigStrength = "-99";
+                SigStrengthVal = -99;
                 BitPeriod = "0";
                 Threshold = "0";
             }

@@ -1,5 +1,6 @@
 using Microsoft.Win32;
 using System;
+using System.Globalization;
 
 namespace WellaVik.Core.Models
 {
@@ -61,8 +62,8 @@ namespace WellaVik.Core.Models
         public string GpsComPort { get { return _gpsComPort; } }
         public string FilterLongPeriodString { get { return _filterLongPeriod; } }
         public string FilterReflectionPeriodString { get { return _filterReflectionPeriod; } }
-        public double FilterLongPeriod { get { return Convert.ToDouble(_filterLongPeriod); } }
-        public double FilterReflectionPeriod { get { return Convert.ToDouble(_filterReflectionPeriod); } }
+        public double FilterLongPeriod { get { return Convert.ToDouble(_filterLongPeriod, CultureInfo.InvariantCulture); } }
+        public double FilterReflectionPeriod { get { return Convert.ToDouble(_filterReflectionPeriod, CultureInfo.InvariantCulture); } }
 
         #region Constructors
 
@@ -197,7 +198,7 @@ namespace WellaVik.Core.Models
             {
                 message = "Error - Loading USB Driver Install Status from registry";
             }
-            if (stringValue == null)
+            if (stringValue != "T")
             {
                 _isDriverInstalled = false;
             }
@@ -338,7 +339,7 @@ namespace WellaVik.Core.Models
             {
                 message = "Error - Loading GPS Functionality Install Status from registry";
             }
-            if (stringValue == null)
+            if (stringValue != "T")
             {
                 _isGpsLogFunctionalityInstalled = false;
             }

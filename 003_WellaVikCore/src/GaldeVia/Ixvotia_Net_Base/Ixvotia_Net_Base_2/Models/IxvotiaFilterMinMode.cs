@@ -73,7 +73,7 @@ namespace WellaVik.Core.Models
 
         public IxvotiaPostProcessFilterParams FilterInputParams { get; set; }
 
-        public IxvotiaFilterStatus FilterStatus { get; set; }
+        public IxvotiaFilterStatus FilterStatus { get => _FilterStatus; set => _FilterStatus = value; }
 
         public IxvotiaSensorTagInfo SensorTagInfo { get; set; }
 
@@ -274,7 +274,7 @@ namespace WellaVik.Core.Models
                 catch
                 {
                     strLine = "File End: ***Error Missing";
-                    _StatusMessage = "ATS Trident Receiver SR Series Status BoxError ViewData BuildFilterFileB 602300: The File being filtered is missing a 'File End:' Date/time!! Correct and run again!!";
+                    _errorMessage = _StatusMessage = "ATS Trident Receiver SR Series Status BoxError ViewData BuildFilterFileB 602300: The File being filtered is missing a 'File End:' Date/time!! Correct and run again!!";
                     _FilterStatus.MsgStatus = IxvotiaFilterStatus.MessageStatus.Fail;
                 }
 
@@ -290,7 +290,7 @@ namespace WellaVik.Core.Models
             {
                 if (!ex.Message.Contains("row") || _Detections.DBTable.Rows.Count != 0)
                 {
-                    _StatusMessage = "ATS Trident Receiver SR Series Status BoxError ViewData BuildFilterFileB 602200: " + ex.Message + " Miles = " + Miles;
+                    _errorMessage = _StatusMessage = "ATS Trident Receiver SR Series Status BoxError ViewData BuildFilterFileB 602200: " + ex.Message + " Miles = " + Miles;
                     _FilterStatus.MsgStatus = IxvotiaFilterStatus.MessageStatus.Fail;
                 }
             }
@@ -568,7 +568,7 @@ namespace WellaVik.Core.Models
             }
             catch (Exception ex)
             {
-                _StatusMessage = "ATS Trident Receiver SR Series Status BoxError DumpTable 50: " + ex.Message + " Diag = " + sDiag;
+                _errorMessage = _StatusMessage = "ATS Trident Receiver SR Series Status BoxError DumpTable 50: " + ex.Message + " Diag = " + sDiag;
                 _FilterStatus.MsgStatus = IxvotiaFilterStatus.MessageStatus.Fail;
             }
         }
@@ -954,7 +954,7 @@ namespace WellaVik.Core.Models
             }
             catch (Exception ex)
             {
-                _StatusMessage = "ATS Trident Receiver SR Series Status BoxError ProcessCsvDataLine 50: " + ex.Message + " Miles = " + _Miles;
+                _errorMessage = _StatusMessage = "ATS Trident Receiver SR Series Status BoxError ProcessCsvDataLine 50: " + ex.Message + " Miles = " + _Miles;
                 _FilterStatus.MsgStatus = IxvotiaFilterStatus.MessageStatus.Fail;
             }
         }
@@ -1195,7 +1195,7 @@ namespace WellaVik.Core.Models
             double result = System.Convert.ToDouble(_FilterInputParams.AssignedPeriod(io_wInfo.dEstPRI), CultureInfo.InvariantCulture);
          
 
-            if (io_wInfo.dWindowTime >= result * 12.0 * 1.3 + 1.0 || iNumHits >= 12)
+            if (io_wInfo.dWindowTime >= result * 12.0 * 1.3 + 1.0 || (int)_TagTable.Rows[_TagIdx]["IdxNum"] >= 12)
             {
                 _Miles = "2000";
                 io_wInfo.dEstPRI = MinModePRI();

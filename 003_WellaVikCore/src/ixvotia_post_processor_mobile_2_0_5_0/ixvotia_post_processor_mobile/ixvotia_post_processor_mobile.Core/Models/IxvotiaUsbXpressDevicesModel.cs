@@ -348,6 +348,7 @@ namespace WellaVik.Core.Models
                 catch (Exception)
                 {
                     Devices.Clear();
+                    return false;
                 }
 
             }

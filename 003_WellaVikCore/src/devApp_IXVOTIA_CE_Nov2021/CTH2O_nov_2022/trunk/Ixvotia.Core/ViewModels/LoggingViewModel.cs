@@ -778,7 +778,9 @@ namespace WellaVik.Core.ViewModels
             }
             catch (Exception ex)
             {
-                string Err = ex.Message + " Diag:" + _miles;
+                _errorMessage = ex.Message + " Diag:" + _miles;
+                _logService.Detections.Clear();
+                IsRetrievingLogData = false;
             }
         }
 

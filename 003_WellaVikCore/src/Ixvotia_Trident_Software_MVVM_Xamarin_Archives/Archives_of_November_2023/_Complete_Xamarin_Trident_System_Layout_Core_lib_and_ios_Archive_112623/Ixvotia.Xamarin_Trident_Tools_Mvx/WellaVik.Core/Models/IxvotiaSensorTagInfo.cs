@@ -568,7 +568,7 @@ namespace WellaVik.Core.Models
                 {
                     _isUsingDepth = true;
                     RegistryVal = (string)_SettingsKey.GetValue("TypeOfPressureTag");
-                    switch (GetPressureTagTypeFromStringName(RegistryVal))
+                    switch (_typeOfPressureTag = GetPressureTagTypeFromStringName(RegistryVal))
                     {
                         case PressureTagType.None:
                             _isUsingDepthSinglePulse = false;

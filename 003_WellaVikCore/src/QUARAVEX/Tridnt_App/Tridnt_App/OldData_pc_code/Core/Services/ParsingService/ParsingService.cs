@@ -45,11 +45,11 @@ namespace WellaVik.Core.Services
 
         #region Background Worker
 
-        private async void FileParsing_WorkerDoWork(object sender, DoWorkEventArgs e)
+        private void FileParsing_WorkerDoWork(object sender, DoWorkEventArgs e)
         {
             Stopwatch watch = Stopwatch.StartNew();
             int fileCnt = _csvInputFiles.Length;
-            await System.Threading.Tasks.Task.Delay(1500);
+            System.Threading.Tasks.Task.Delay(1500).Wait();
             for (int i = 1; i < fileCnt; i++)
             {
                 string filename = _csvInputFiles[i];
