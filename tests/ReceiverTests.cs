@@ -85,16 +85,10 @@ namespace WellaVik.Tests
 
             Assert.Equal(("23", "105", "SR3017", "ABC", "-5"), (config.SerialNumYear, config.SerialNum, config.RecModel, config.SiteNamePartA, config.RecTimeZoneOffset));
             Assert.Equal(DateTime.Now.ToString(" MM/dd/yyyy"), config.RecDate);
-            await main.CancelAsyncCommand.ExecuteAsync();
-        }
 
-        [Fact]
-        public async Task ConfigurationOfASerialYearZeroIsAFailure()
-        {
-            var (screens, main) = await ConnectAsync("00123");
-            var config = new IxvotiaConfig_UsbXpress(main.SelectedReceiverItem);
-            Assert.True(await config.EnterConfigAsync());
-
+            // A receiver whose serial number year is 00 has no valid configuration.
+            config.SerialNumYear = "00";
+            Assert.True(await config.SendConfigAsync());
             Assert.False(await config.GetConfigAsync());
             Assert.StartsWith("Configuration retrieval failed", config.ConnectionStatusString);
             await main.CancelAsyncCommand.ExecuteAsync();

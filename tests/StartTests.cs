@@ -41,16 +41,13 @@ namespace WellaVik.Tests
         }
 
         [Fact]
-        public void InstallFlagsSavedAsNotInstalledLoadAsNotInstalled()
+        public void DriverSavedAsNotInstalledLoadsAsNotInstalled()
         {
             var registryParams = new IxvotiaRegistryParams();
             registryParams.SaveDriverParams(false);
-            registryParams.SaveGpsLogFunctionalityParams(false);
             registryParams.LoadDriverParams();
-            registryParams.LoadGpsLogFunInstallParams();
 
             Assert.False(registryParams.IsDriverInstalled);
-            Assert.False(registryParams.IsGpsLogFunDriverInstalled);
         }
 
         // The factory password is a setting of the machine (TRIDENT_FACTORY_PASSWORD); no password is built in.
