@@ -14,7 +14,7 @@ namespace Ixvotia.NetFramework_Lib
             int numSamples = 441 * Duration / 10;
             int numBytes = numSamples * 4; //4 bytes per sample
 
-            int[] _binarySoundResource = {
+            int[] waveHeader = {
             0x46464952,//0-chunk id
             36 + numBytes,//4-size
             0x45564157,//8-format           
@@ -33,9 +33,9 @@ namespace Ixvotia.NetFramework_Lib
             {
                 using (BinaryWriter writer = new BinaryWriter(memStream))
                 {
-                    for (int i = 0; i < _binarySoundResource.Length; i++)
+                    for (int i = 0; i < waveHeader.Length; i++)
                     {
-                        writer.Write(_binarySoundResource[i]);
+                        writer.Write(waveHeader[i]);
                     }
 
                     for (int i = 0; i < numSamples; i++)

@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Data;
-using System.Windows.Threading;
 
 namespace Ixvotia.NetFramework_Lib
 {
@@ -8,7 +7,7 @@ namespace Ixvotia.NetFramework_Lib
     {
         public static void EnableCollectionSync(System.Collections.IEnumerable collection, object lockObject)
         {
-            System.Windows.Data.BindingOperations.EnableCollectionSynchronization(collection, lockObject);
+            BindingOperations.EnableCollectionSynchronization(collection, lockObject);
         }
 
         public static string SelectFileDialog(string initialDirectory, string title)
@@ -29,8 +28,7 @@ namespace Ixvotia.NetFramework_Lib
 
             if (result == true)
             {
-                string filename = dlg.FileName;
-                BrowsedFile = filename;
+                BrowsedFile = dlg.FileName;
             }
 
             return BrowsedFile;
