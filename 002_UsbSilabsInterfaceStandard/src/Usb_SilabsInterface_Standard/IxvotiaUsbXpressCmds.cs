@@ -8,7 +8,7 @@ namespace Ixvotia.Usb_SilabsInterface_Standard
     {
         private const uint rxConfigDataSize = 128;
         private const uint rxSensorDataSize = 128;
-        private const uint rxtagPtDataSize = 128;
+        private const uint rxTagPtDataSize = 128;
         private static readonly byte[] _enterConfigCmdBuf = { 0x5b, 0x5a, 0x5d }; // AsciiChar "[Z]"
         private static readonly byte[] _exitTimingCmdBuf = { 0x5b, 0x58, 0x5d }; // AsciiChar "[X]"
         private static readonly byte[] _pullConfigCmdBuf = { 0x5b, 0x43, 0x5d }; // AsciiChar "[C]"
@@ -266,7 +266,7 @@ namespace Ixvotia.Usb_SilabsInterface_Standard
         public static bool PullLogDataCmd(nint deviceHandle, out string[] paramBuf)
         {
             bool isSuccess = false;
-            byte[] readByteBuf = new byte[rxtagPtDataSize];
+            byte[] readByteBuf = new byte[rxTagPtDataSize];
             int dataSizeReceived = 0;  // Return on success: count of bytes read
             int dataSetRotateCount = 0;  // Return on success: count of bytes read
             int totalCountLoops = 0;
@@ -279,7 +279,7 @@ namespace Ixvotia.Usb_SilabsInterface_Standard
 
             while ((dataSizeReceived > 100) && (!isSuccess)) // Read out anything no relevant to this task.
             {
-                dataSizeReceived = UsbExpressDev_Core.ReadUsbDevice(deviceHandle, readByteBuf, rxtagPtDataSize);
+                dataSizeReceived = UsbExpressDev_Core.ReadUsbDevice(deviceHandle, readByteBuf, rxTagPtDataSize);
                 if (dataSizeReceived > 0)
                 {
                     messageData = System.Text.Encoding.ASCII.GetString(readByteBuf, 0, readByteBuf.Length);
@@ -334,8 +334,8 @@ namespace Ixvotia.Usb_SilabsInterface_Standard
         {
             bool isSuccess = false;
             int dllStatus;
-            byte convertHexaDecimal;
-            int dataHoldBits;
+            byte offsetByte;
+            int timeZoneOffset;
 
             StringBuilder command = new("[I");
 
@@ -355,18 +355,18 @@ namespace Ixvotia.Usb_SilabsInterface_Standard
 
             _sendConfigCmdBuf = System.Text.Encoding.ASCII.GetBytes(command.ToString());
 
-            dataHoldBits = System.Convert.ToInt32(paramBuf[8]); // Temp Offset
-            if (dataHoldBits < 0)
+            timeZoneOffset = System.Convert.ToInt32(paramBuf[8]); // Time zone offset
+            if (timeZoneOffset < 0)
             {
-                dataHoldBits = -dataHoldBits; // Simple way to reverse an int
-                convertHexaDecimal = System.Convert.ToByte(dataHoldBits); // Binary bit representation
-                sbyte negSByte = (sbyte)(convertHexaDecimal * -1); // -1 to make it negative
+                timeZoneOffset = -timeZoneOffset; // Simple way to reverse an int
+                offsetByte = System.Convert.ToByte(timeZoneOffset); // Binary bit representation
+                sbyte negSByte = (sbyte)(offsetByte * -1); // -1 to make it negative
                 _sendConfigCmdBuf[41] = (byte)negSByte;
             }
             else
             {
-                convertHexaDecimal = System.Convert.ToByte(dataHoldBits);
-                _sendConfigCmdBuf[41] = convertHexaDecimal;
+                offsetByte = System.Convert.ToByte(timeZoneOffset);
+                _sendConfigCmdBuf[41] = offsetByte;
             }
 
             dllStatus = UsbExpressDev_Core.WriteUsbDevice(deviceHandle, _sendConfigCmdBuf, (uint)_sendConfigCmdBuf.Length);
