@@ -5,7 +5,7 @@ namespace WellaVik.Core.Models
     {
         public IntPtr PipeInHandle;
         public IntPtr PipeOutHandle;
-        public UInt32 uiPipeIntErr;
+        public UInt32 uiPipeInErr;
         public UInt32 uiPipeOutErr;
     }
 

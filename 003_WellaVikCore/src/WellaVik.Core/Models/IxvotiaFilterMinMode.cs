@@ -1166,8 +1166,7 @@ namespace WellaVik.Core.Models
         {
             _Miles = "1900";
             io_wInfo.dEstPRI += 0.005;
-            var num = (int)(io_wInfo.dEstPRI * 100.0);
-            io_wInfo.dEstPRI = num;
+            io_wInfo.dEstPRI = (int)(io_wInfo.dEstPRI * 100.0);
             io_wInfo.dEstPRI /= 100.0;
             var iNumHits = (int)_TagTable.Rows[_TagIdx]["IdxNum"];
         

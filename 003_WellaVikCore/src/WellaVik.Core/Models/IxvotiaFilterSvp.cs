@@ -900,7 +900,7 @@ namespace WellaVik.Core.Models
 
             if ((int)_TagTable.Rows[_TagIdx]["Count"] > 2)
             {
-                temp = (int)_TagTable.Rows[_TagIdx]["Count"] - 1; ;
+                temp = (int)_TagTable.Rows[_TagIdx]["Count"] - 1;
                 dEstPeriod = dEstPeriod / temp;
             }
             else { temp = 0; }

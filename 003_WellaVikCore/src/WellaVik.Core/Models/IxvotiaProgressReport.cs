@@ -12,7 +12,7 @@ namespace WellaVik.Core.Models
         public long TimeMs_A { get; set; }
         public long TimeMs_B { get; set; }
 
-        public IxvotiaTridentParsedFiles ixvoTiaTridentParsedFiles { get; set; }
+        public IxvotiaTridentParsedFiles IxvotiaTridentParsedFiles { get; set; }
 
         public string FilterProgressMessage { get; set; } = "";
         public string FilterStatusMessage { get; set; } = "";

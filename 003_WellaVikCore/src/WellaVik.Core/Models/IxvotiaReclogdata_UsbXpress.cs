@@ -171,8 +171,7 @@ namespace WellaVik.Core.Models
 			
 			if (_device.DeviceHandle == IntPtr.Zero)
 			{
-				IntPtr handle = UsbExpressDev_Core.OpenUsbDevice(_device.SelectedDeviceIdx);
-				_device.DeviceHandle = handle;
+				_device.DeviceHandle = UsbExpressDev_Core.OpenUsbDevice(_device.SelectedDeviceIdx);
 			}
 		}
 		public IxvotiaReclogdata_UsbXpress(){}
@@ -210,7 +209,7 @@ namespace WellaVik.Core.Models
 				DateTime time = DateTime.Now;
 				sb = new StringBuilder("00020");
 				string[] strBuffer;
-				TimeSpan elasped;
+				TimeSpan elapsed;
 
 				_linesRead = 0;
 				do 
@@ -250,8 +249,8 @@ namespace WellaVik.Core.Models
 							Pressure = strBuffer[14]
 						};
 					}
-					elasped = DateTime.Now - time;
-				} while (_isSuccessful && (_logdetections.Count < 20 && elasped.TotalSeconds < 2));
+					elapsed = DateTime.Now - time;
+				} while (_isSuccessful && (_logdetections.Count < 20 && elapsed.TotalSeconds < 2));
 				await Task.Delay(250);
 			}
 			catch (Exception ex)

@@ -173,8 +173,7 @@ namespace WellaVik.Core.Models
             }
                     
             _barometricPressureVal_mbar *= 100.0;                              // Math Trunk to 2 decimal places
-            int _intVal = (int)_barometricPressureVal_mbar;
-            _barometricPressureVal_mbar = _intVal;
+            _barometricPressureVal_mbar = (int)_barometricPressureVal_mbar;
             _barometricPressureVal_mbar /= 100.0; 
 
             _pressureVal = _barometricPressureVal_mbar;

@@ -44,7 +44,7 @@ namespace WellaVik.Core.Models
             Devices = new List<IxvotiaDevice>();
         }
 
-        static List<USBDeviceInfo> GeUSBDevices(UsbLevelE _Level)
+        static List<USBDeviceInfo> GetUSBDevices(UsbLevelE _Level)
         {
             string myQuerySting;
             string myPnpCass = "";
@@ -94,17 +94,15 @@ namespace WellaVik.Core.Models
 
             try
             {
-                Task<List<USBDeviceInfo>> HubUSbDevicesTask = Task.Run(() => GeUSBDevices(UsbLevelE.Hub));
-                List<USBDeviceInfo> HubUSbDevicesList = await HubUSbDevicesTask.ConfigureAwait(false);
-                Task<List<USBDeviceInfo>> PortUSbDevicesTask = Task.Run(() => GeUSBDevices(UsbLevelE.Port));
-                List<USBDeviceInfo> PortUSbDevicesList = await PortUSbDevicesTask.ConfigureAwait(false);
-                foreach (USBDeviceInfo DeviceInfo in HubUSbDevicesList)
+                List<USBDeviceInfo> HubUsbDevicesList = await Task.Run(() => GetUSBDevices(UsbLevelE.Hub)).ConfigureAwait(false);
+                List<USBDeviceInfo> PortUsbDevicesList = await Task.Run(() => GetUSBDevices(UsbLevelE.Port)).ConfigureAwait(false);
+                foreach (USBDeviceInfo DeviceInfo in HubUsbDevicesList)
                 {
                     if (DeviceInfo.DeviceID.Contains("VID_10C4") & DeviceInfo.DeviceID.Contains("PID_EA61"))
                         HubIndex++;
                 }
 
-                foreach (USBDeviceInfo DeviceInfo in PortUSbDevicesList)
+                foreach (USBDeviceInfo DeviceInfo in PortUsbDevicesList)
                 {
                     if (DeviceInfo.DeviceID.Contains("VID_10C4") & DeviceInfo.DeviceID.Contains("PID_EA61"))
                         PortIndex++;
@@ -112,7 +110,7 @@ namespace WellaVik.Core.Models
 
                 UsbDeviceList = new USBDevices[HubIndex + PortIndex];
 
-                foreach (USBDeviceInfo DeviceInfo in HubUSbDevicesList)
+                foreach (USBDeviceInfo DeviceInfo in HubUsbDevicesList)
                 {
                     if (DeviceInfo.DeviceID.Contains("VID_10C4") & DeviceInfo.DeviceID.Contains("PID_EA61"))
                     {
@@ -128,7 +126,7 @@ namespace WellaVik.Core.Models
                     }
                 }
 
-                foreach (USBDeviceInfo DeviceInfo in PortUSbDevicesList)
+                foreach (USBDeviceInfo DeviceInfo in PortUsbDevicesList)
                 {
                     if (DeviceInfo.DeviceID.Contains("VID_10C4") & DeviceInfo.DeviceID.Contains("PID_EA61"))
                     {
@@ -144,8 +142,8 @@ namespace WellaVik.Core.Models
                     }
                 }
 
-                HubUSbDevicesList = null;
-                PortUSbDevicesList = null;
+                HubUsbDevicesList = null;
+                PortUsbDevicesList = null;
                 bool isfound = false;
                 UInt32 UsbDeviceNumber = 0;
                 UInt32 DeviceIndex = 0;

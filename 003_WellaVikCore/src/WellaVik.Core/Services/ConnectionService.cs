@@ -19,7 +19,7 @@ namespace WellaVik.Core.Services
         private int    _BrokenConnectionCount = 0;
 
         private readonly IxvotiaUsbXpressDevicesModel _DevicesModel;
-        private BackgroundWorker _loadRecConnctionsDataWorker;
+        private BackgroundWorker _loadRecConnectionsDataWorker;
 
         public IxvotiaDevice EmptyDevice = new IxvotiaDevice();
         public IxvotiaDevice Device;
@@ -240,7 +240,7 @@ namespace WellaVik.Core.Services
                         {
                             if (_isCancelled)
                             {
-                                _loadRecConnctionsDataWorker.CancelAsync();
+                                _loadRecConnectionsDataWorker.CancelAsync();
                                 break;
                             }
 
@@ -281,12 +281,12 @@ namespace WellaVik.Core.Services
                             }
                         }
                         catch (Exception) {
-                            _loadRecConnctionsDataWorker.CancelAsync(); break;
+                            _loadRecConnectionsDataWorker.CancelAsync(); break;
                         }
                     }
                     while (false);
 
-                    if (_loadRecConnctionsDataWorker.CancellationPending)
+                    if (_loadRecConnectionsDataWorker.CancellationPending)
                     {
                         e.Cancel = true;
                         break;
@@ -303,14 +303,14 @@ namespace WellaVik.Core.Services
         //--------------------------------------------------------------------------------
         public void StartConnectionMonitor()
         {
-            _loadRecConnctionsDataWorker = new BackgroundWorker()
+            _loadRecConnectionsDataWorker = new BackgroundWorker()
             {
                 WorkerReportsProgress = true,
                 WorkerSupportsCancellation = true
             };
 
-            _loadRecConnctionsDataWorker.DoWork += HandleConnection_WorkerDoWork;
-            _loadRecConnctionsDataWorker.RunWorkerAsync();
+            _loadRecConnectionsDataWorker.DoWork += HandleConnection_WorkerDoWork;
+            _loadRecConnectionsDataWorker.RunWorkerAsync();
         }
     }
 }

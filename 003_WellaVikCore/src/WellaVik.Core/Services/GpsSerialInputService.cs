@@ -198,7 +198,7 @@ namespace WellaVik.Core.Services
             get { return _gpsPortConnectInfo.BaudRate; }
         }
 
-        public string GpsAddtionalInfo
+        public string GpsAdditionalInfo
         {
             get
             {

@@ -58,7 +58,7 @@ namespace WellaVik.Core.Services
                         {
                             var timeDif = DateTime.Now - start;
                             timeElapsed = new TimeSpan(timeDif.Days, timeDif.Hours, timeDif.Minutes, timeDif.Seconds);
-                            _logElapsedTime = _logElapsedTime = timeElapsed.ToString("g");
+                            _logElapsedTime = timeElapsed.ToString("g");
 
                             if (_loadLogUserMessagesDataWorker.CancellationPending)
                             {

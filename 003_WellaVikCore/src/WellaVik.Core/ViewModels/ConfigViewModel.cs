@@ -13,7 +13,7 @@ namespace WellaVik.Core.ViewModels
     public class ConfigViewModel : MvxViewModel<IxvotiaDevice>
     {
         bool _isChecked_DataBaseBypassed, _isNewSerialButtonVisible, _isRetrievingClock, _isRetrievingConfig, _isSendingClock, _isSendingConfig, _isSendingFactoryConfig, _isSettingdateTimeToLocal, _isSendingTest;
-        string _connectionStatus, _errorInstructions,  _pressureAdjustVal, _sheduledResetStatus, _temperatureAdjustVal;
+        string _connectionStatus, _errorInstructions,  _pressureAdjustVal, _scheduledResetStatus, _temperatureAdjustVal;
 
 
         DateTimeSensorService _dtsService;
@@ -281,12 +281,12 @@ namespace WellaVik.Core.ViewModels
 
         public string ScheduledResetStatus
         {
-            get => _sheduledResetStatus;
+            get => _scheduledResetStatus;
             set
             {
-                if (_sheduledResetStatus != value)
+                if (_scheduledResetStatus != value)
                 {
-                    _sheduledResetStatus = value;
+                    _scheduledResetStatus = value;
                     RaisePropertyChanged(() => ScheduledResetStatus);
                 }
             }
@@ -417,7 +417,7 @@ namespace WellaVik.Core.ViewModels
 
             _pressureAdjustVal      =  " 0.0";
             _temperatureAdjustVal   =  " 0.0";
-            _sheduledResetStatus    =   "  ";
+            _scheduledResetStatus    =   "  ";
         }
 
         /// <summary>

@@ -617,7 +617,7 @@ namespace WellaVik.Core.ViewModels
                 string aReturnString = " ";
                 if (_gpsInputService.IsUsingGps)
                 {
-                    aReturnString = _gpsInputService.GpsAddtionalInfo;
+                    aReturnString = _gpsInputService.GpsAdditionalInfo;
                 }
                 return aReturnString;
             }

@@ -137,7 +137,7 @@ namespace WellaVik.Core.ViewModels
             {
                 int medGaugeVoltage = _maxGaugeVoltage - (_maxGaugeVoltage - _minGaugeVoltage) / 2;
                 int recVoltage = (int)(Convert.ToDouble(this._logdata.RecVoltage) * 100);
-                double angleCoefficient = (double)90.0 / ((double)_maxGaugeVoltage - (double)medGaugeVoltage);
+                double angleCoefficient = 90.0 / (_maxGaugeVoltage - medGaugeVoltage);
 
                 if (recVoltage >= _maxGaugeVoltage)
                 {

@@ -45,11 +45,11 @@ namespace WellaVik.Core.ViewModels
             set { _ErrorMessage = value; }
         }
         #endregion // MVX Properties
-        #region Data Memebers
+        #region Data Members
         private IxvotiaPostProcessFilterParams _PostProcessFilterParams;
 
         private readonly IMvxNavigationService _navigationService;
-        #endregion //  Data Memebers
+        #endregion //  Data Members
 
 
         #region Ctors
