@@ -46,10 +46,8 @@ namespace WellaVik.Core.Models
                     
                        
             }
-            var correctFormatTimeStamp = timeStamp;
-            
-            if (isAppendingGps) { return string.Format(@initialDirectory + "SR" + idNumber + "_" + correctFormatTimeStamp + "_Gps.csv", correctFormatTimeStamp); }
-            else { return string.Format(@initialDirectory + "SR" + idNumber + "_" + correctFormatTimeStamp + ".csv", correctFormatTimeStamp); }
+            if (isAppendingGps) { return string.Format(@initialDirectory + "SR" + idNumber + "_" + timeStamp + "_Gps.csv", timeStamp); }
+            else { return string.Format(@initialDirectory + "SR" + idNumber + "_" + timeStamp + ".csv", timeStamp); }
         }
         public static string SelectTextFile(string initialDirectory, string title)
         {

@@ -15,8 +15,8 @@ namespace WellaVik.Core.PythonWrapperClasses
             setup1.EnableRaisingEvents = false;
             try
             {
-                string desktopPath = System.IO.Directory.GetCurrentDirectory();
-                string filePath = desktopPath + "\\Python\\python-3.10.4-amd64.exe";
+                string currentDirectory = System.IO.Directory.GetCurrentDirectory();
+                string filePath = currentDirectory + "\\Python\\python-3.10.4-amd64.exe";
 
                 setup1.StartInfo.FileName = filePath;
                 setup1.StartInfo.UseShellExecute = true;
@@ -25,7 +25,7 @@ namespace WellaVik.Core.PythonWrapperClasses
 
                 try
                 {
-                    filePath = desktopPath + "\\Python\\pyInstallSerial.bat";
+                    filePath = currentDirectory + "\\Python\\pyInstallSerial.bat";
                     setup2.StartInfo.FileName = filePath;
                     setup2.StartInfo.UseShellExecute = false;
                     setup2.StartInfo.CreateNoWindow = true;
