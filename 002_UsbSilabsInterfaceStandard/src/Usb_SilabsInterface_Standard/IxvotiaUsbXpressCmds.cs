@@ -69,9 +69,9 @@ namespace Ixvotia.Usb_SilabsInterface_Standard
             byte[] readByteBuf = new byte[rxConfigDataSize];
             string[] rxMessageData = new string[130];
 
-            dataSizeReceived = 0xFF; // Just to enter and start the loop.
             while ((!isSuccess) && (cntPrimaryLooping++ < 5))
             {
+                dataSizeReceived = 0xFF; // Just to enter and start the read loop after each command.
                 dllStatus = UsbExpressDev_Core.WriteUsbDevice(deviceHandle, _pullConfigCmdBuf, sizeof(byte) * 3);
                 if (UsbExpressDev_Core.Success != dllStatus)
                 {
@@ -82,7 +82,7 @@ namespace Ixvotia.Usb_SilabsInterface_Standard
                     dataSizeReceived = UsbExpressDev_Core.ReadUsbDevice(deviceHandle, readByteBuf, rxConfigDataSize);
                     if (dataSizeReceived > 0)
                     {
-                        rxMessageData[dataSetRotateCount] = System.Text.Encoding.ASCII.GetString(readByteBuf, 0, readByteBuf.Length);
+                        rxMessageData[dataSetRotateCount] = System.Text.Encoding.ASCII.GetString(readByteBuf, 0, dataSizeReceived);
                         if ((rxMessageData[dataSetRotateCount].Contains("CONFIG")) && (readByteBuf.Length == rxConfigDataSize))
                         {
                             dataSetHitCount = dataSetRotateCount; // Mark it as the last data
@@ -125,9 +125,9 @@ namespace Ixvotia.Usb_SilabsInterface_Standard
             byte[] readByteBuf = new byte[rxConfigDataSize];
             string[] rxMessageData = new string[130];
 
-            dataSizeReceived = 0xFF; // Just to enter and start the loop.
             while ((!isSuccess) && (cntPrimaryLooping++ < 5))
             {
+                dataSizeReceived = 0xFF; // Just to enter and start the read loop after each command.
                 dllStatus = UsbExpressDev_Core.WriteUsbDevice(deviceHandle, _pullStatisticsCmdBuf, sizeof(byte) * 3);
                 if (UsbExpressDev_Core.Success != dllStatus)
                 {
@@ -138,7 +138,7 @@ namespace Ixvotia.Usb_SilabsInterface_Standard
                     dataSizeReceived = UsbExpressDev_Core.ReadUsbDevice(deviceHandle, readByteBuf, rxConfigDataSize);
                     if (dataSizeReceived > 0)
                     {
-                        rxMessageData[dataSetRotateCount] = System.Text.Encoding.ASCII.GetString(readByteBuf, 0, readByteBuf.Length);
+                        rxMessageData[dataSetRotateCount] = System.Text.Encoding.ASCII.GetString(readByteBuf, 0, dataSizeReceived);
                         if ((rxMessageData[dataSetRotateCount].Contains("STATISTICS")) && (readByteBuf.Length == rxConfigDataSize))
                         {
                             dataSetHitCount = dataSetRotateCount; // Mark it as the last data
@@ -174,10 +174,10 @@ namespace Ixvotia.Usb_SilabsInterface_Standard
             byte[] readByteBuf = new byte[rxSensorDataSize];
             string[] rxMessageData = new string[130];
 
-            dataSizeReceived = 0xFF; // Just to enter and start the loop.
             feedbackStatus = "None"; // Initial Value
             while ((!isSuccess) && (cntPrimaryLooping++ < 5) && (!isInterrupted))
             {
+                dataSizeReceived = 0xFF; // Just to enter and start the read loop after each command.
                 dllStatus = UsbExpressDev_Core.WriteUsbDevice(deviceHandle, _pullTimeAndSensorDataCmdBuf, sizeof(byte) * 3);
                 if (UsbExpressDev_Core.Success != dllStatus)
                 {
@@ -189,7 +189,7 @@ namespace Ixvotia.Usb_SilabsInterface_Standard
                     dataSizeReceived = UsbExpressDev_Core.ReadUsbDevice(deviceHandle, readByteBuf, rxSensorDataSize);
                     if (dataSizeReceived > 0)
                     {
-                        rxMessageData[dataSetRotateCount] = System.Text.Encoding.ASCII.GetString(readByteBuf, 0, readByteBuf.Length);
+                        rxMessageData[dataSetRotateCount] = System.Text.Encoding.ASCII.GetString(readByteBuf, 0, dataSizeReceived);
                         if ((rxMessageData[dataSetRotateCount].Contains("TIME")) && (readByteBuf.Length == rxSensorDataSize))
                         {
                             dataSetHitCount = dataSetRotateCount; // Mark it as the last data
@@ -282,7 +282,7 @@ namespace Ixvotia.Usb_SilabsInterface_Standard
                 dataSizeReceived = UsbExpressDev_Core.ReadUsbDevice(deviceHandle, readByteBuf, rxTagPtDataSize);
                 if (dataSizeReceived > 0)
                 {
-                    messageData = System.Text.Encoding.ASCII.GetString(readByteBuf, 0, readByteBuf.Length);
+                    messageData = System.Text.Encoding.ASCII.GetString(readByteBuf, 0, dataSizeReceived);
                     if (messageData.Contains("G72") && (!messageData.Contains("ffff")) && (!messageData.Contains("TIME")))
                     {
                         isSuccess = true;
