@@ -36,6 +36,10 @@ namespace WellaVik.Tests
 
             Assert.Equal(("22", "311", "SR3017", "v01.08", "2.15"), (config.SerialNumYear, config.SerialNum, config.RecModel, config.DSPVer, config.SupervisoryVer));
             Assert.InRange(Behind(config.RecDate, config.RecTime).TotalSeconds, -1, 5);
+            config.ConfigReceDate = " 01/02/2025";
+            config.ConfigRecTime = " 03:04:05";
+            Assert.Contains("ConfigReceDate:  01/02/2025", screens.Changes);
+            Assert.Contains("ConfigRecTime:  03:04:05", screens.Changes);
             await CloseAsync(main, config);
         }
 

@@ -180,5 +180,39 @@ namespace WellaVik.Tests
             Assert.True(parsedFiles.IsError);
             Assert.Contains("Error Reading Input File", parsedFiles.StatusMessage);
         }
+
+        // A file straight under the root that is not there: the error is shown, no empty file is made, the tree names the file.
+        [Fact]
+        public async Task MissingInputFileIsAnErrorAndIsNotMade()
+        {
+            var file = "/wellavik_missing_" + Guid.NewGuid().ToString("N") + ".csv";
+            var status = await FilterAsync(file, FilterType.SVP);
+
+            Assert.Contains("Error Open Input Files", status.ErrorMessage);
+            Assert.False(File.Exists(file));
+            Assert.Equal(Path.GetFileName(file), status.SourceFiles.Single().Name);
+        }
+
+        [Fact]
+        public void SensorTagCodesImportPassesOverBlankLines()
+        {
+            var codeFile = Path.Combine(Path.GetTempPath(), "wellavik_codes_" + Guid.NewGuid().ToString("N") + ".csv");
+            File.WriteAllText(codeFile, "G720A1B2C,Temperature\n\nG720A1B2D,Depth\n");
+            var sensorTagInfo = new IxvotiaSensorTagInfo();
+
+            Assert.True(sensorTagInfo.ImportSensorTagCodes(codeFile), sensorTagInfo.ErrorMessage);
+            Assert.Equal(new[] { "G720A1B2C", "G720A1B2D" }, sensorTagInfo.SensorTagCodes);
+        }
+
+        [Fact]
+        public async Task FilterChoicesKeepThePeriodChosen()
+        {
+            var screens = new Screens();
+            await screens.Navigation.Navigate<FilterPostProcessDataViewModel, IxvotiaRegistryParams>(new IxvotiaRegistryParams());
+            var choices = (FilterPostProcessDataViewModel)screens.Shown.Single();
+            choices.AllowablePeriodsIndex = 2;
+
+            Assert.Equal(new IxvotiaPostProcessFilterParams().PriList[2], choices.SelectedPriItem);
+        }
     }
 }

@@ -52,6 +52,14 @@ namespace WellaVik.Tests
             }
         }
 
+        // The logging screen's periods and clean-out of old detections rest on these differences.
+        [Fact]
+        public void TimeDifferencesCountTheYearAndTheLeapDay()
+        {
+            Assert.Equal(2.0, IxvotiaTimeTools.TimeDiffInSeconds(" 12/31/2023 23:59:59", " 01/01/2024 00:00:01"), 6);
+            Assert.Equal(2 * 86400.0, IxvotiaTimeTools.TimeDiffInSeconds(" 02/28/2024 12:00:00", " 03/01/2024 12:00:00"), 6);
+        }
+
         [Fact]
         public async Task GpsReaderOnAMissingPortFails()
         {

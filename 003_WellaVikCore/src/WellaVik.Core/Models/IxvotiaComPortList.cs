@@ -51,11 +51,11 @@ namespace WellaVik.Core.Models
         {
             get
             {
+                _PortUsed = Convert.ToString(_selectedComPortNum);
                 if (_PortUsed == "0")
                 {
                     _PortUsed = "1";
                 }
-                _PortUsed = Convert.ToString(_selectedComPortNum);
                 return _PortUsed;
             }
             set

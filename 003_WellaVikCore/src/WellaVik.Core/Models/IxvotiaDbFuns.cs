@@ -93,6 +93,10 @@ namespace WellaVik.Core.Models
                 _errorMessage = e.Message;
                 txn = false;
             }
+            finally
+            {
+                _ProcDbTools.Dispose();
+            }
 
             return txn;
         }

@@ -92,7 +92,7 @@ namespace WellaVik.Core.Models
             get { return _dtSensorTbl; }
             set { _dtSensorTbl = value; }
         }
-        public IxvotiaFilterStatus FilterStatus { get; set; }
+        public IxvotiaFilterStatus FilterStatus => _FilterStatus;
         public int Pts
         {
             get { return _Pts; }

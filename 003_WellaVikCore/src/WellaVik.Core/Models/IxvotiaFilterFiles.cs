@@ -71,7 +71,7 @@ namespace WellaVik.Core.Models
             _ExceptionMessage = "No Message";
             try
             {
-                _fsInput = new FileStream(_CsvInputFile, System.IO.FileMode.OpenOrCreate, FileAccess.Read);
+                _fsInput = new FileStream(_CsvInputFile, System.IO.FileMode.Open, FileAccess.Read);
                 _srInputCsv = new StreamReader(_fsInput);
             }
             catch (Exception ex)

@@ -202,6 +202,7 @@ namespace WellaVik.Core.Models
                     string tagCurrent;
                     GetTagAndPeriodInfo(0, true, iRows,
                         out tagCurrent, out tagFnd, out dEstPrd, out timeOne, out dLowestValidPeriod, out dSVP);
+                    useAlt = false; // each tag's own: only alternating sensor tags halve their periods
 
                     sPriSav = _FilterInputParams.AssignedPeriod(dSVP);
                     dEstPrdCnt = (double)iRows["EstPrdCnt"];

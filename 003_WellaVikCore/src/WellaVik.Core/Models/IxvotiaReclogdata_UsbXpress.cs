@@ -238,7 +238,7 @@ namespace WellaVik.Core.Models
 						_curDetection.Thres = strBuffer[12].Substring(0, 4);
 						_logdetections.Add(_curDetection);
 					}
-					else if (strBuffer.Length > 13 && strBuffer[1].Contains("TIME"))
+					else if (strBuffer.Length > 14 && strBuffer[1].Contains("TIME"))
 					{
 						_timeOfArrival = strBuffer[7].Substring(0,20);
 						_curSensor = new IxvotiaSensorData()

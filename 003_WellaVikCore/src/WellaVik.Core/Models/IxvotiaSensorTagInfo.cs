@@ -469,8 +469,8 @@ namespace WellaVik.Core.Models
                 if (File.Exists(in_CodeFileName))
                 {
                     diagstr = "20120";
-                    FileStream _codeStream = new FileStream(in_CodeFileName, FileMode.Open);
-                    StreamReader _codestreamReader = new StreamReader(_codeStream);
+                    using FileStream _codeStream = new FileStream(in_CodeFileName, FileMode.Open);
+                    using StreamReader _codestreamReader = new StreamReader(_codeStream);
 
                     _sensorLineCnt = 0;                                                 // read file from beginning to end first to count how many lines with "G72" exist
                     while (!_codestreamReader.EndOfStream)
@@ -488,7 +488,7 @@ namespace WellaVik.Core.Models
                     while (!_codestreamReader.EndOfStream)
                     {
                         _testStr = _codestreamReader.ReadLine();
-                        diagstr = _testStr.Substring(0, 3);
+                        diagstr = _testStr.Substring(0, Math.Min(3, _testStr.Length));
 
                         if(_testStr.Contains("G72"))
                             {

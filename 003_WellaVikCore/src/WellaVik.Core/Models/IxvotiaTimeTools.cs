@@ -194,11 +194,15 @@ namespace WellaVik.Core.Models
 
             string _day = _Date.Substring(0, 2);
             string _month = _Date.Substring(3, 2);
+            int year = Convert.ToInt32(_Date.Substring(6, 4), CultureInfo.InvariantCulture);
 
             numsec = Convert.ToDouble(_seconds, CultureInfo.InvariantCulture);      // convert seconds to signed double
             numsec += Convert.ToDouble(_minutes, CultureInfo.InvariantCulture) * 60.0;   
             numsec += Convert.ToDouble(_hours, CultureInfo.InvariantCulture) * 60.0 * 60.0; 
             numsec += Convert.ToDouble(_month, CultureInfo.InvariantCulture) * 24.0 * 60.0 * 60.0; 
+            numsec += (new DateTime(year, 1, 1) - new DateTime(2000, 1, 1)).TotalSeconds;            // the years since 2000
+            if (DateTime.IsLeapYear(year) && Convert.ToInt32(_day, CultureInfo.InvariantCulture) > 2)
+                numsec += 24.0 * 60.0 * 60.0;                                                       // 29 February, for the months after it
 
            switch (Convert.ToInt32(_day, CultureInfo.InvariantCulture))                                                        // increment total # of secs as a function of month after the beginning of the year
             {                                

@@ -269,7 +269,7 @@ namespace WellaVik.Core.Models
             {
                 _Miles = "1200";
                 _ExceptionMessage = "No Message";
-                _fsInput = new FileStream(_CsvInputFile!, FileMode.OpenOrCreate, FileAccess.Read);
+                _fsInput = new FileStream(_CsvInputFile!, FileMode.Open, FileAccess.Read);
                 _srInputCsv = new StreamReader(_fsInput);
             }
             catch (Exception ex)

@@ -36,7 +36,7 @@ namespace WellaVik.Core.PythonWrapperClasses
 
                     using (Process process = Process.Start(setup2.StartInfo))
                     {
-                        process.StandardError.ReadToEnd();
+                        process.StandardError.ReadToEndAsync(); // read apart from stdout, so that neither pipe fills and blocks the batch
                         output = process.StandardOutput.ReadToEnd();
                     }
 

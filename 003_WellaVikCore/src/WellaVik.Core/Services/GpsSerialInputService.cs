@@ -50,7 +50,7 @@ namespace WellaVik.Core.Services
         public async Task StopLoggingAsync()
         {
             if (_pySerialGpsPortTerminal != null)
-                _pySerialGpsPortTerminal.CloseGpsPortAsync();
+                await _pySerialGpsPortTerminal.CloseGpsPortAsync();
             await Task.Delay(5);
         }
         //------------------------------------------------------------------------------
@@ -83,7 +83,7 @@ namespace WellaVik.Core.Services
                     // Fetch the GPS data
                     _getGpsDataAsyncCmd.ExecuteAsync();
 
-                    if (!_pySerialGpsPortTerminal.IsConnected || !_pySerialGpsPortTerminal.ErrorStatus.Contains(""))
+                    if (!_pySerialGpsPortTerminal.IsConnected || _pySerialGpsPortTerminal.ErrorStatus != "")
                     {
                         _isGpsError = true;
                     }

@@ -281,14 +281,17 @@ namespace WellaVik.Core.Services
                 }
                  else if (day != _oldDay && _oldDay != 0)
                 {
-                    _wLogData.WriteLine("File End: " + DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToShortTimeString());
-                    _isFileOpen = false;
+                    if (_wLogData != null)
+                    {
+                        _wLogData.WriteLine("File End: " + DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToShortTimeString());
+                        _isFileOpen = false;
 
-                    _wLogData.Close();
-                    _fsLogData.Close();
+                        _wLogData.Close();
+                        _fsLogData.Close();
 
-                    _wLogData.Dispose();
-                    _fsLogData.Dispose();
+                        _wLogData.Dispose();
+                        _fsLogData.Dispose();
+                    }
 
                     LogFileInit();
                 }

@@ -50,7 +50,7 @@ namespace WellaVik.Core.Services
             Stopwatch watch = Stopwatch.StartNew();
             int fileCnt = _csvInputFiles.Length;
             System.Threading.Tasks.Task.Delay(1500).Wait();
-            for (int i = 1; i < fileCnt; i++)
+            for (int i = 0; i < fileCnt; i++)
             {
                 string filename = _csvInputFiles[i];
             }

@@ -897,10 +897,11 @@ namespace WellaVik.Core.ViewModels {
                     if ((sSeedFiles[iSeedIdx] != null) && sSeedFiles[iSeedIdx].Contains(sNode)) {
                         LblCurrently = "Currently processing";
                         IsCurrentlyLabelVisible = true;
-                        await CombineFilesAsync(sDirectory, sSeedFiles[iSeedIdx++], sSaveFile, sNode);
+                        await CombineFilesAsync(sDirectory, sSeedFiles[iSeedIdx], sSaveFile, sNode);
                     } else if (sSeedFiles.Length == 1) {
                         await GoBack();
                     }
+                    iSeedIdx++;
                     await RaisePropertyChanged("CombineFileStatusMessage");
                     await RaisePropertyChanged("SerialNumber");
                     await RaisePropertyChanged("LblCurrently");

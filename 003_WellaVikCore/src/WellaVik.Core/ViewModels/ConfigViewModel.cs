@@ -145,7 +145,7 @@ namespace WellaVik.Core.ViewModels
                 if (_config.RecDate != value)
                 {
                     _config.RecDate = value;
-                    RaisePropertyChanged(() => RecDate);
+                    RaisePropertyChanged(() => ConfigReceDate);
                 }
             }
         }
@@ -158,7 +158,7 @@ namespace WellaVik.Core.ViewModels
                 if (_config.RecTime != value)
                 {
                     _config.RecTime = value;
-                    RaisePropertyChanged(() => RecTime);
+                    RaisePropertyChanged(() => ConfigRecTime);
                 }
             }
         }

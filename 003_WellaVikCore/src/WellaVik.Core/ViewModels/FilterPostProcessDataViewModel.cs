@@ -58,7 +58,8 @@ namespace WellaVik.Core.ViewModels
             get { return _AllowablePeriodsIndex; }
             set 
             {
-                value = 0;
+                if ((value < 0) || (value >= _FilterParams.PriList.Count))
+                    value = 0;
                 SetProperty(ref _AllowablePeriodsIndex, value);
             }
         }

@@ -100,7 +100,7 @@ namespace WellaVik.Core.ViewModels
         {
             IsDriverInstallErr = true;
 
-            Process procInstallDriver = new Process
+            using Process procInstallDriver = new Process
             {
                 EnableRaisingEvents = false
             };

@@ -160,7 +160,7 @@ namespace WellaVik.Core.ViewModels
                 return string.Empty;
             }
             var sIndex = sourceName.Replace('/', '\\').LastIndexOf('\\');
-            if (sIndex <= 0)
+            if (sIndex < 0)
             {
                 return sourceName;
             }

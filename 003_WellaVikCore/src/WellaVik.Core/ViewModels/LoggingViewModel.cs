@@ -588,7 +588,7 @@ namespace WellaVik.Core.ViewModels
             {
                 if (_gpsConnectionData.BaudRate != value)
                 {
-                    _gpsBaud = value;
+                    _gpsConnectionData.BaudRate = _gpsBaud = value;
                     RaisePropertyChanged(()=> GpsBaudRate);
                 }
             }

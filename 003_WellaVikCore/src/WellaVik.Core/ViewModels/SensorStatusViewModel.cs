@@ -257,7 +257,7 @@ namespace WellaVik.Core.ViewModels
             await RaisePropertyChanged(() => RecTilt);
             await RaisePropertyChanged(() => RecTime);
             await RaisePropertyChanged(() => RecVoltage);
-            await RaisePropertyChanged("RecFirmwareVersion");
+            await RaisePropertyChanged("RecFirmwareVer");
 
             IsRetrievingSensorData = false;
         }
