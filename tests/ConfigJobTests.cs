@@ -49,7 +49,7 @@ namespace WellaVik.Tests
             var (screens, main, config) = await OpenAsync("22312");
             var openedAt = config.ConfigRecTime;
             await Task.Delay(1100);
-            config.SiteNamePartA = "XYZ";
+            config.SiteNamePartA = ""; // left empty: the default goes out
             config.SiteNamePartB = "QR";
             config.PressureAdjustVal = "1.5";
             config.TemperatureAdjustVal = "-0.5";
@@ -58,7 +58,7 @@ namespace WellaVik.Tests
 
             await Screens.Until(() => screens.Changes.Skip(sentAt).Any(c => c.StartsWith("ConnectionStatus: Configuration successfully retrieved")));
             Assert.NotEqual(openedAt, config.ConfigRecTime);
-            Assert.Equal(("XYZ", "QR", "0"), (config.SiteNamePartA, config.SiteNamePartB, config.RecTimeZone));
+            Assert.Equal(("IXV", "QR", "0"), (config.SiteNamePartA, config.SiteNamePartB, config.RecTimeZone));
             await Screens.Until(() => config.PressureOffset == " 1.5" && config.TemperatureOffset == "-0.5");
             await CloseAsync(main, config);
         }

@@ -79,6 +79,18 @@ namespace WellaVik.Tests
             Assert.Equal(IxvotiaFileItemStatus.Completed, status.SourceFiles.Single().SubFiles.Single().Status);
         }
 
+        // A receiver file saved with a byte order mark filters as the same file without it.
+        [Fact]
+        public async Task ReceiverFileWithAByteOrderMarkFiltersAsWithout()
+        {
+            var file = WriteReceiverFile(logStarts: "06/15/2023 12:00:00");
+            File.WriteAllText(file, File.ReadAllText(file), new UTF8Encoding(true));
+            var status = await FilterAsync(file, FilterType.SVP);
+
+            Assert.Equal(14, TagLines(Output(file, "_DData.csv").Single()));
+            Assert.Equal("Site Name: ABC PE 00", File.ReadAllLines(Output(file, "_1.csv").Single())[1]);
+        }
+
         [Fact]
         public async Task MinModeKeepsEveryDetection()
         {
@@ -171,6 +183,16 @@ namespace WellaVik.Tests
         }
 
         [Fact]
+        public async Task LogCutOffBeforeItsFooterKeepsItsRows()
+        {
+            var file = WriteReceiverFile(logStarts: "06/15/2023 12:00:00");
+            File.WriteAllLines(file, File.ReadAllLines(file).Where(l => !l.StartsWith("File End:")));
+            await FilterAsync(file, FilterType.SVP);
+
+            Assert.Equal(14, TagLines(Output(file, "_DData.csv").Single()));
+        }
+
+        [Fact]
         public async Task UnknownReceiverModelIsAParseError()
         {
             var file = WriteReceiverFile("ATS Sonic Receiver SR9999 Firmware v1.0.5", "06/15/2023 12:00:00");
@@ -191,6 +213,7 @@ namespace WellaVik.Tests
             Assert.Contains("Error Open Input Files", status.ErrorMessage);
             Assert.False(File.Exists(file));
             Assert.Equal(Path.GetFileName(file), status.SourceFiles.Single().Name);
+            Assert.NotEqual(IxvotiaFileItemStatus.InProgress, status.SourceFiles.Single().Status);
         }
 
         [Fact]
@@ -205,14 +228,16 @@ namespace WellaVik.Tests
         }
 
         [Fact]
-        public async Task FilterChoicesKeepThePeriodChosen()
+        public async Task FilterChoicesKeepAndShowWhatIsChosen()
         {
             var screens = new Screens();
             await screens.Navigation.Navigate<FilterPostProcessDataViewModel, IxvotiaRegistryParams>(new IxvotiaRegistryParams());
             var choices = (FilterPostProcessDataViewModel)screens.Shown.Single();
             choices.AllowablePeriodsIndex = 2;
+            choices.NumFilterFiles = "2";
 
             Assert.Equal(new IxvotiaPostProcessFilterParams().PriList[2], choices.SelectedPriItem);
+            Assert.Contains("NumFilterFiles: 2", screens.Changes);
         }
     }
 }

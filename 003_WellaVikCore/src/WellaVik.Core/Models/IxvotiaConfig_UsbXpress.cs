@@ -266,7 +266,7 @@ namespace WellaVik.Core.Models
             set
             {
                 if (string.IsNullOrEmpty(value))
-                    value = "IXVOTIA";
+                    value = "IXV";
                 _siteNamePartA = value;
             }
         }
@@ -507,7 +507,7 @@ namespace WellaVik.Core.Models
             _filenamePrefix = "SR" + _serialYr + _serialNum;
             buffToWrite[2] = _filenamePrefix;
             if (string.IsNullOrEmpty(_siteNamePartA))
-                _siteNamePartA = "IXVOTIA";
+                _siteNamePartA = "IXV";
             var rg = new Regex("[^0-9a-zA-Z]+");
             var answer = rg.IsMatch(_siteNamePartA);
             _siteNamePartA = Regex.Replace(_siteNamePartA, "[^0-9a-zA-Z]+", "");

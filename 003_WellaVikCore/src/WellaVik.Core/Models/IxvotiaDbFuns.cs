@@ -45,6 +45,10 @@ namespace WellaVik.Core.Models
                 _errorMessage = "Error " + string.Join(":", parts) + ". " + e.Message;
                 NewSerNum = -1;
             }
+            finally
+            {
+                _ProcDbTools.Dispose();
+            }
 
             return NewSerNum;
         }

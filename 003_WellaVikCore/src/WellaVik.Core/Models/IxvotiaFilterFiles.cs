@@ -59,6 +59,7 @@ namespace WellaVik.Core.Models
             }
 
             _srInputCsv.BaseStream.Position = 0;
+            _srInputCsv = new StreamReader(_fsInput); // a new reader, so that the re-read passes over a byte order mark as the first read did
             _LogNum = 1;
             _PartitionNum = 1;
             return lineCnt;

@@ -56,7 +56,7 @@ namespace WellaVik.Core.Models
 
         public string ErrorMessage => _errorMessage;
 
-        public string Miles { get; }
+        public string Miles => _Miles;
 
         public string SummaryOutputCsvFile
         { get => _SummaryOutputCsvFile; set => _SummaryOutputCsvFile = value; }

@@ -44,11 +44,11 @@ namespace WellaVik.Core.Models
 
         public bool HasFilterBeenInitialized { get; private set; }
         public bool IsRemovingFilteredData { get; set; } = false;
-        public int Row { get; set; }
-        public long ProgressStep { get; set; }
-        public long TotalSteps { get; set; }
+        public int Row { get => _Row; set => _Row = value; }
+        public long ProgressStep { get => _ProgressStep; set => _ProgressStep = value; }
+        public long TotalSteps { get => _TotalSteps; set => _TotalSteps = value; }
 
-        public string Miles { get; }
+        public string Miles => _Miles;
         public string ErrorMessage => _errorMessage;
         public string SummaryOutputCsvFile { get => _SummaryOutputCsvFile; set => _SummaryOutputCsvFile = value; }
 

@@ -488,7 +488,7 @@ namespace WellaVik.Core.Models
             {
                 _isHourlyLogActive = true;
             }
-
+            _SettingsKey.Close();
         }
 
         /// <summary>

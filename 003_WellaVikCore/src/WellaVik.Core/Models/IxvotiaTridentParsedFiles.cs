@@ -183,6 +183,7 @@ namespace WellaVik.Core.Models
                 }
             }
             _srInputCsv.BaseStream.Position = 0;
+            _srInputCsv = new StreamReader(_fsInput); // a new reader, so that the re-read passes over a byte order mark as the first read did
             _parsedFileItem.LogNum = 1;
             return ll_CounterReadLine;
         }
@@ -501,6 +502,7 @@ namespace WellaVik.Core.Models
                 _Report.FilterMsgStatus = MessageStatus.Fail;
                 _Progress.Report(_Report);
             }
+            _swPartitionOutput?.Close(); // a log cut off before its File End footer, or by an error, keeps the rows read
             
             CloseInputFileStream();
         }

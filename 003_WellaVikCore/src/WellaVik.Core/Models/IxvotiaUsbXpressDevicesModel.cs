@@ -206,7 +206,9 @@ namespace WellaVik.Core.Models
 
                 _debug_step = "21000";
                 int j = 0;
-                foreach (ManagementObject queryObj in new ManagementObjectSearcher(@"SELECT * FROM Win32_PnPEntity WHERE Description = 'WinUsb Device'").Get())
+                using (var searcher = new ManagementObjectSearcher(@"SELECT * FROM Win32_PnPEntity WHERE Description = 'WinUsb Device'"))
+                using (var collection = searcher.Get())
+                foreach (ManagementObject queryObj in collection)
                 {
                     _debug_step = "21100";
                     foreach (PropertyData n in queryObj.Properties)

@@ -399,7 +399,7 @@ namespace WellaVik.Core.Services
             if (_isLogging) {
                  _ReadLogDataWorker.CancelAsync();
                 _isLogging = false;
-                _logFileService.CloseLogFile();
+                _logFileService?.CloseLogFile(); // null while the unawaited log file start has not finished
             }
 
             _stopLoggingAsyncCmd.ExecuteAsync(null);

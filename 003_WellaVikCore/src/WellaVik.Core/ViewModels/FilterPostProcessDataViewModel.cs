@@ -79,7 +79,7 @@ namespace WellaVik.Core.ViewModels
             set
             {
                 _NumFilterFiles = value;
-                RaisePropertyChanged(() => _NumFilterFiles);
+                RaisePropertyChanged(() => NumFilterFiles);
             }
         }
         public string NumMinSigStr
@@ -88,7 +88,7 @@ namespace WellaVik.Core.ViewModels
             set
             {
                 _NumMinSigStr = value;
-                RaisePropertyChanged(() => _NumMinSigStr);
+                RaisePropertyChanged(() => NumMinSigStr);
             }
         }
 

@@ -88,6 +88,7 @@ namespace WellaVik.Core.ViewModels
                 if (parsedFiles.IsError)
                 {
                     ErrorMessage = parsedFiles.StatusMessage;
+                    sourceFile.Status = IxvotiaFileItemStatus.Completed; // parsing ended at the error shown
                     continue;
                 }
 

@@ -600,7 +600,7 @@ namespace WellaVik.Core.ViewModels
             {
                 if (_gpsConnectionData.ComPort != value)
                 {
-                    _gpsComPort = value;
+                    _gpsConnectionData.ComPort = _gpsComPort = value;
                     RaisePropertyChanged(()=> GpsPort);
                 }
             }
