@@ -85,7 +85,7 @@ namespace WellaVik.Tests
         {
             var file = WriteReceiverFile(logStarts: "06/15/2023 12:00:00");
             File.WriteAllText(file, File.ReadAllText(file), new UTF8Encoding(true));
-            var status = await FilterAsync(file, FilterType.SVP);
+            await FilterAsync(file, FilterType.SVP);
 
             Assert.Equal(14, TagLines(Output(file, "_DData.csv").Single()));
             Assert.Equal("Site Name: ABC PE 00", File.ReadAllLines(Output(file, "_1.csv").Single())[1]);
